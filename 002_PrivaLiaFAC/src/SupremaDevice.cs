@@ -1,0 +1,6 @@
+using IxriTec.Core;
+
+
+namespace PrivaLia.FAC
+{
+}

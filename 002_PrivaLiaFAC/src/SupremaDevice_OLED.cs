@@ -1,0 +1,8 @@
+using IxriTec.Core;
+
+
+using Suprema.UFScanner;
+
+namespace PrivaLia.FAC
+{
+}

@@ -1,0 +1,16 @@
+namespace PrivaLia.FAC
+{
+	using IxriTec.Core;
+
+	[DriverName("suprema")]
+	public class Utility : IUtilityDevice
+	{
+		#region IUtilityDevice Members
+
+		public string[] DetectDevicesIPs()
+		{
+			return Suprema.SearchDevices();
+		}
+		#endregion
+	}
+}
