@@ -9,6 +9,13 @@ using System.Reflection;
 
 namespace GarleLio
 {
+    /// <summary>
+    /// Representa un dispositivo, base de todas las interfaces de dispositivo.
+    /// </summary>
+    public interface IDevice
+    {
+    }
+
     public class ConnectionStringHandler
     {
         public const string PARAM_NAME_DRIVER = "driver";
