@@ -1,11 +1,10 @@
-using Suprema;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
-using IxriTec.Core;
+using GarleLio;
 
 namespace PrivaLia.FAC
 {
@@ -73,7 +72,7 @@ namespace PrivaLia.FAC
         /// </summary>
         /// <param name="_user">The list of users to create</param>
         /// <seealso cref="User"/>
-        public override void CreateUsers(IxriTec.Core.User[] _user, IxriTec.Core.Fingerprints[][] _fingers)
+        public override void CreateUsers(User[] _user, Fingerprints[][] _fingers)
         {
             //Se paran los eventos
             StopCaptureEvents();
@@ -102,7 +101,7 @@ namespace PrivaLia.FAC
                     user.UserID = uint.Parse(_user[i].ID);
                     user.StartTime = 0;
                     user.ExpiryTime = 0;
-                    user.AdminLevel = (ushort)(_user[i].SecurityLevel == IxriTec.Core.User.SecurityLevels.STANDARD ? 0 : 1);
+                    user.AdminLevel = (ushort)(_user[i].SecurityLevel == User.SecurityLevels.Normal ? 0 : 1);
                     user.SecurityLevel = 0;
                     user.AccessGroupMask = 0xFFFF0201;
                     user.NumOfFinger = (ushort)_fingers[i].Length;
@@ -155,11 +154,11 @@ namespace PrivaLia.FAC
                         }
                     }
 
-                    Marshal.Copy(data, 0, (IntPtr)(pTemplates.ToInt32() + pTemplatesLength), data.Length);
+                    Marshal.Copy(data, 0, (IntPtr)(pTemplates.ToInt64() + pTemplatesLength), data.Length);
                     pTemplatesLength += data.Length;
 
                     //Se copia el usuario en la memoria reservada
-                    Marshal.StructureToPtr(user, new IntPtr(pUser.ToInt32() + i * Marshal.SizeOf(typeof(BSSDK.BEUserHdr))), false);
+                    Marshal.StructureToPtr(user, new IntPtr(pUser.ToInt64() + i * Marshal.SizeOf(typeof(BSSDK.BEUserHdr))), false);
                 }
 
                 int result;
@@ -180,7 +179,7 @@ namespace PrivaLia.FAC
         /// </summary>
         /// <param name="_user">The user to create</param>
         /// <seealso cref="User"/>
-        public override void CreateUser(IxriTec.Core.User _user, IxriTec.Core.Fingerprints[] _fingers)
+        public override void CreateUser(User _user, Fingerprints[] _fingers)
         {
             //Se paran los eventos
             StopCaptureEvents();
@@ -191,7 +190,7 @@ namespace PrivaLia.FAC
             user.UserID = uint.Parse(_user.ID);
             user.StartTime = 0;
             user.ExpiryTime = 0;
-            user.AdminLevel = (ushort)(_user.SecurityLevel == IxriTec.Core.User.SecurityLevels.STANDARD ? 0 : 1);
+            user.AdminLevel = (ushort)(_user.SecurityLevel == User.SecurityLevels.Normal ? 0 : 1);
             user.SecurityLevel = 0;
             user.AccessGroupMask = 0xFFFF0201;
             user.NumOfFinger = (ushort)_fingers.Length;
@@ -349,8 +348,8 @@ namespace PrivaLia.FAC
                     byte[] image1 = new byte[TEMPLATE_SIZE];
                     byte[] image2 = new byte[TEMPLATE_SIZE];
 
-                    Marshal.Copy(new IntPtr(pFinger.ToInt32() + i * 2 * TEMPLATE_SIZE), image1, 0, TEMPLATE_SIZE);
-                    Marshal.Copy(new IntPtr(pFinger.ToInt32() + ((i * 2) + 1) * TEMPLATE_SIZE), image2, 0, TEMPLATE_SIZE);
+                    Marshal.Copy(new IntPtr(pFinger.ToInt64() + i * 2 * TEMPLATE_SIZE), image1, 0, TEMPLATE_SIZE);
+                    Marshal.Copy(new IntPtr(pFinger.ToInt64() + ((i * 2) + 1) * TEMPLATE_SIZE), image2, 0, TEMPLATE_SIZE);
 
                     finger.Templates[0] = Convert.ToBase64String(image1);
                     finger.Templates[1] = Convert.ToBase64String(image2);
@@ -408,13 +407,13 @@ namespace PrivaLia.FAC
                 user = new User();
 
                 //Se copia la estructura en memoria
-                BSSDK.BEUserHdr user2 = (BSSDK.BEUserHdr)Marshal.PtrToStructure(new IntPtr(pUser.ToInt32()), typeof(BSSDK.BEUserHdr));
+                BSSDK.BEUserHdr user2 = (BSSDK.BEUserHdr)Marshal.PtrToStructure(new IntPtr(pUser.ToInt64()), typeof(BSSDK.BEUserHdr));
 
                 user.ID = user2.UserID.ToString() ?? "";
                 user.Name = "";
                 user.Password = new string(user2.Password);
                 if (user.Password.EndsWith("\0")) user.Password = user.Password.Remove(user.Password.IndexOf('\0'));
-                user.SecurityLevel = user2.AdminLevel == 0 ? User.SecurityLevels.STANDARD : User.SecurityLevels.ADMINISTRATOR;
+                user.SecurityLevel = user2.AdminLevel == 0 ? User.SecurityLevels.Normal : User.SecurityLevels.Administrator;
                 user.Enabled = user2.Disabled == 0;
                 user.Card = user2.CardCustomID.ToString() + "|" + user2.CardID.ToString();
             }
@@ -473,7 +472,7 @@ namespace PrivaLia.FAC
                 for (int i = 0; i < userCount; i++)
                 {
                     //Se lee el usuario de la posición obtenida
-                    BSSDK.BEUserHdr user2 = (BSSDK.BEUserHdr)Marshal.PtrToStructure(new IntPtr(pUser.ToInt32() + i * Marshal.SizeOf(typeof(BSSDK.BEUserHdr))), typeof(BSSDK.BEUserHdr));
+                    BSSDK.BEUserHdr user2 = (BSSDK.BEUserHdr)Marshal.PtrToStructure(new IntPtr(pUser.ToInt64() + i * Marshal.SizeOf(typeof(BSSDK.BEUserHdr))), typeof(BSSDK.BEUserHdr));
                     users[i] = new User();
 
                     //Se copia la estructura en memoria
@@ -481,7 +480,7 @@ namespace PrivaLia.FAC
                     users[i].Name = "";
                     users[i].Password = new string(user2.Password);
                     if (users[i].Password.EndsWith("\0")) users[i].Password = users[i].Password.Remove(users[i].Password.IndexOf('\0'));
-                    users[i].SecurityLevel = user2.AdminLevel == 0 ? User.SecurityLevels.STANDARD : User.SecurityLevels.ADMINISTRATOR;
+                    users[i].SecurityLevel = user2.AdminLevel == 0 ? User.SecurityLevels.Normal : User.SecurityLevels.Administrator;
                     users[i].Enabled = user2.Disabled == 0;
                     users[i].Card = user2.CardCustomID.ToString() + "|" + user2.CardID.ToString();
                 }

@@ -94,11 +94,11 @@ namespace PrivaLia.FAC
                     throw new IxriTecException(ErrorMessage.ERR_CANNOT_GET_USER_INFO, ret);
 
                 User oUser = new User();
-                BSSDK.BEUserHdr beUser = (BSSDK.BEUserHdr)Marshal.PtrToStructure(new IntPtr(ptrUser.ToInt32()), typeof(BSSDK.BEUserHdr));
+                BSSDK.BEUserHdr beUser = (BSSDK.BEUserHdr)Marshal.PtrToStructure(new IntPtr(ptrUser.ToInt64()), typeof(BSSDK.BEUserHdr));
                 oUser.ID = beUser.UserID.ToString() ?? "";
                 oUser.Name = "";
                 oUser.Password = new string(beUser.Password); if (oUser.Password.EndsWith("\0")) oUser.Password = oUser.Password.Remove(oUser.Password.IndexOf('\0'));
-                oUser.SecurityLevel = (beUser.AdminLevel == 0) ? User.SecurityLevels.User : User.SecurityLevels.Administrator;
+                oUser.SecurityLevel = (beUser.AdminLevel == 0) ? User.SecurityLevels.Normal : User.SecurityLevels.Administrator;
                 oUser.Enabled = beUser.Disabled == 0;
                 oUser.Card = beUser.CardCustomID.ToString() + '|' + beUser.CardID.ToString();
                 return oUser;
@@ -141,13 +141,13 @@ namespace PrivaLia.FAC
                 users = new User[size];
                 for (int i = 0; i < size; ++i)
                 {
-                    BSSDK.BEUserHdr beUser = (BSSDK.BEUserHdr)Marshal.PtrToStructure(new IntPtr(ptrUsers.ToInt32() + i * Marshal.SizeOf(typeof(BSSDK.BEUserHdr))), typeof(BSSDK.BEUserHdr));
+                    BSSDK.BEUserHdr beUser = (BSSDK.BEUserHdr)Marshal.PtrToStructure(new IntPtr(ptrUsers.ToInt64() + i * Marshal.SizeOf(typeof(BSSDK.BEUserHdr))), typeof(BSSDK.BEUserHdr));
 
                     users[i] = new User();
                     users[i].ID = beUser.UserID.ToString() ?? "";
                     users[i].Name = "";
                     users[i].Password = new string(beUser.Password); if (users[i].Password.EndsWith("\0")) users[i].Password = users[i].Password.Remove(users[i].Password.IndexOf('\0'));
-                    users[i].SecurityLevel = (beUser.AdminLevel == 0) ? User.SecurityLevels.User : User.SecurityLevels.Administrator;
+                    users[i].SecurityLevel = (beUser.AdminLevel == 0) ? User.SecurityLevels.Normal : User.SecurityLevels.Administrator;
                     users[i].Enabled = beUser.Disabled == 0;
                     users[i].Card = beUser.CardCustomID.ToString() + '|' + beUser.CardID.ToString();
                 }
@@ -205,8 +205,8 @@ namespace PrivaLia.FAC
                     // no se que hace....
                     byte[] tpl1 = new byte[TEMPLATE_SIZE];
                     byte[] tpl2 = new byte[TEMPLATE_SIZE];
-                    Marshal.Copy(new IntPtr(ptrFingers.ToInt32() + finger * 2 * TEMPLATE_SIZE), tpl1, 0, TEMPLATE_SIZE);
-                    Marshal.Copy(new IntPtr(ptrFingers.ToInt32() + (finger * 2 + 1) * TEMPLATE_SIZE), tpl2, 0, TEMPLATE_SIZE);
+                    Marshal.Copy(new IntPtr(ptrFingers.ToInt64() + finger * 2 * TEMPLATE_SIZE), tpl1, 0, TEMPLATE_SIZE);
+                    Marshal.Copy(new IntPtr(ptrFingers.ToInt64() + (finger * 2 + 1) * TEMPLATE_SIZE), tpl2, 0, TEMPLATE_SIZE);
                     fp.Templates[0] = Convert.ToBase64String(tpl1);
                     fp.Templates[1] = Convert.ToBase64String(tpl2);
                     oFingerList.Add(fp);
@@ -247,7 +247,7 @@ namespace PrivaLia.FAC
                     beUser.UserID = uint.Parse(_user[x].ID);
                     beUser.StartTime = 0;
                     beUser.ExpiryTime = 0;
-                    beUser.AdminLevel = (ushort)((_user[x].SecurityLevel == User.SecurityLevels.User) ? 0 : 1);
+                    beUser.AdminLevel = (ushort)((_user[x].SecurityLevel == User.SecurityLevels.Normal) ? 0 : 1);
                     beUser.SecurityLevel = 0;
                     beUser.AccessGroupMask = 0xffff0001;
                     beUser.NumOfFinger = (ushort)_fingers[x].Length;
@@ -298,11 +298,11 @@ namespace PrivaLia.FAC
                             beUser.FingerChecksum[i / 2] += templates[i * TEMPLATE_SIZE + j];
                     }
 
-                    Marshal.Copy(templates, 0, new IntPtr(ptrTemplates.ToInt32() + cbLength), templates.Length);
+                    Marshal.Copy(templates, 0, new IntPtr(ptrTemplates.ToInt64() + cbLength), templates.Length);
                     cbLength += templates.Length;
 
                     Marshal.StructureToPtr(beUser,
-                        new IntPtr(ptrUsers.ToInt32() + x * Marshal.SizeOf(typeof(BSSDK.BEUserHdr))), false);
+                        new IntPtr(ptrUsers.ToInt64() + x * Marshal.SizeOf(typeof(BSSDK.BEUserHdr))), false);
                 }
 
                 //El enrollar si se puede...
@@ -328,7 +328,7 @@ namespace PrivaLia.FAC
             beUser.UserID = uint.Parse(_user.ID);
             beUser.StartTime = 0;
             beUser.ExpiryTime = 0;
-            beUser.AdminLevel = (ushort)((_user.SecurityLevel == User.SecurityLevels.User) ? 0 : 1);
+            beUser.AdminLevel = (ushort)((_user.SecurityLevel == User.SecurityLevels.Normal) ? 0 : 1);
             beUser.SecurityLevel = 0;
             beUser.AccessGroupMask = 0xffff0001;
             beUser.NumOfFinger = (ushort)_fingers.Length;

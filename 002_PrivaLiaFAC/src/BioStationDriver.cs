@@ -79,11 +79,11 @@ namespace PrivaLia.FAC
                 pUser = Marshal.AllocHGlobal(Marshal.SizeOf<BSSDK.BSUserHdrEx>(user));
                 pOnlyUser = Marshal.AllocHGlobal(7680);
 
-                if (BSSDK.GetUserEx(this.handle, UInt32.Parse(_idUser), pUser, pOnlyUser) != 0) throw new IxriTecException(Core.ErrorMessage.ERR_CANNOT_GET_USER_INFO);
+                if (BSSDK.GetUserEx(this.handle, UInt32.Parse(_idUser), pUser, pOnlyUser) != 0) throw new IxriTecException(ErrorMessage.ERR_CANNOT_GET_USER_INFO);
 
                 user = (BSSDK.BSUserHdrEx)Marshal.PtrToStructure(pUser, typeof(BSSDK.BSUserHdrEx));
 
-                BSSDK.BSUserHdrEx newuser = (BSSDK.BSUserHdrEx)Marshal.PtrToStructure(new IntPtr(pUser.ToInt32()), typeof(BSSDK.BSUserHdrEx));
+                BSSDK.BSUserHdrEx newuser = (BSSDK.BSUserHdrEx)Marshal.PtrToStructure(new IntPtr(pUser.ToInt64()), typeof(BSSDK.BSUserHdrEx));
                 
                 userReturn = new User();
                 userReturn.ID = _idUser;
@@ -93,7 +93,7 @@ namespace PrivaLia.FAC
                 userReturn.Password = new string(newuser.Password);
                 if (userReturn.Password.EndsWith("\0"))
                     userReturn.Password = userReturn.Password.Remove(userReturn.Password.IndexOf('\0'));
-                userReturn.SecurityLevel = (newuser.AdminLevel == 0) ? User.SecurityLevels.Operator : User.SecurityLevels.Admin;
+                userReturn.SecurityLevel = (newuser.AdminLevel == 0xF1) ? User.SecurityLevels.Normal : User.SecurityLevels.Administrator;
                 userReturn.Enabled = !Convert.ToBoolean(newuser.Disabled);
             }
             catch (Exception exc)
@@ -123,7 +123,7 @@ namespace PrivaLia.FAC
             BSSDK.Disable(this.handle, 20);
 
             int res = BSSDK.GetUserDBInfo(this.handle, ref numUsers, ref nextId);
-            if (res != 0) throw new IxriTecException(Core.ErrorMessage.ERR_CANNOT_GET_USER_INFO, res);
+            if (res != 0) throw new IxriTecException(ErrorMessage.ERR_CANNOT_GET_USER_INFO, res);
 
             IntPtr pUsers; pUsers = IntPtr.Zero;
             User[] users = null;
@@ -132,13 +132,13 @@ namespace PrivaLia.FAC
                 pUsers = Marshal.AllocHGlobal(numUsers * Marshal.SizeOf(typeof(BSSDK.BSUserHdrEx)));
                 res = BSSDK.GetAllUserInfoEx(this.handle, pUsers, ref numUsers);
                 if (res == -306) return new User[0];
-                if (res != 0) throw new IxriTecException(Core.ErrorMessage.ERR_CANNOT_GET_USER_INFO, res);
+                if (res != 0) throw new IxriTecException(ErrorMessage.ERR_CANNOT_GET_USER_INFO, res);
                 BSSDK.Enable(this.handle);
 
                 users = new User[numUsers];
                 for (int i = 0; i < numUsers; i++)
                 {
-                    BSSDK.BSUserHdrEx user = (BSSDK.BSUserHdrEx)Marshal.PtrToStructure(new IntPtr(pUsers.ToInt32() + i * Marshal.SizeOf(typeof(BSSDK.BSUserHdrEx))), typeof(BSSDK.BSUserHdrEx));
+                    BSSDK.BSUserHdrEx user = (BSSDK.BSUserHdrEx)Marshal.PtrToStructure(new IntPtr(pUsers.ToInt64() + i * Marshal.SizeOf(typeof(BSSDK.BSUserHdrEx))), typeof(BSSDK.BSUserHdrEx));
 
                     users[i] = new User();
                     users[i].ID = user.ID.ToString() ?? "";
@@ -148,7 +148,7 @@ namespace PrivaLia.FAC
                     users[i].Password = new string(user.Password);
                     if (users[i].Password.EndsWith("\0"))
                         users[i].Password = users[i].Password.Remove(users[i].Password.IndexOf('\0'));
-                    users[i].SecurityLevel = (user.AdminLevel == 0) ? User.SecurityLevels.Operator : User.SecurityLevels.Admin;
+                    users[i].SecurityLevel = (user.AdminLevel == 0xF1) ? User.SecurityLevels.Normal : User.SecurityLevels.Administrator;
                     users[i].Enabled = !Convert.ToBoolean(user.Disabled);
                 }
             }
@@ -184,7 +184,7 @@ namespace PrivaLia.FAC
                 pUser = Marshal.AllocHGlobal(Marshal.SizeOf<BSSDK.BSUserHdrEx>(user));
                 pOnlyUser = Marshal.AllocHGlobal(7680);
 
-                if (BSSDK.GetUserEx(this.handle, UInt32.Parse(_idUser), pUser, pOnlyUser) != 0) throw new IxriTecException(Core.ErrorMessage.ERR_CANNOT_GET_TEMPLATE);
+                if (BSSDK.GetUserEx(this.handle, UInt32.Parse(_idUser), pUser, pOnlyUser) != 0) throw new IxriTecException(ErrorMessage.ERR_CANNOT_GET_TEMPLATE);
 
                 user = (BSSDK.BSUserHdrEx)Marshal.PtrToStructure(pUser, typeof(BSSDK.BSUserHdrEx));
 
@@ -197,8 +197,8 @@ namespace PrivaLia.FAC
                     trf.Templates = new string[2];
                     byte[] temp1 = new byte[TEMPLATE_SIZE];
                     byte[] temp2 = new byte[TEMPLATE_SIZE];
-                    Marshal.Copy(new IntPtr(pOnlyUser.ToInt32() + (i * 2 * TEMPLATE_SIZE)), temp1, 0, TEMPLATE_SIZE);
-                    Marshal.Copy(new IntPtr(pOnlyUser.ToInt32() + ((i * 2 + 1) * TEMPLATE_SIZE)), temp2, 0, TEMPLATE_SIZE);
+                    Marshal.Copy(new IntPtr(pOnlyUser.ToInt64() + (i * 2 * TEMPLATE_SIZE)), temp1, 0, TEMPLATE_SIZE);
+                    Marshal.Copy(new IntPtr(pOnlyUser.ToInt64() + ((i * 2 + 1) * TEMPLATE_SIZE)), temp2, 0, TEMPLATE_SIZE);
                     trf.Templates[0] = Convert.ToBase64String(temp1);
                     trf.Templates[1] = Convert.ToBase64String(temp2);
                     fingers.Add(trf);
@@ -250,7 +250,7 @@ namespace PrivaLia.FAC
                     user.Password = new char[17];
                     Array.Copy(_user[i].Password.ToCharArray(), user.Password, (_user[i].Password.Length > 17) ? 17 : _user[i].Password.Length);
                     user.SecurityLevel = 0;
-                    user.AdminLevel = (UInt16)((_user[i].SecurityLevel == User.SecurityLevels.Operator) ? 0xF1 : 0xF0);
+                    user.AdminLevel = (UInt16)((_user[i].SecurityLevel == User.SecurityLevels.Normal) ? 0xF1 : 0xF0);
                     user.Disabled = !_user[i].Enabled;
                     user.NumOfFinger = (UInt16)_fingers[i].Length;
                     byte[] temp = new byte[user.NumOfFinger * 2 * TEMPLATE_SIZE];
@@ -261,7 +261,7 @@ namespace PrivaLia.FAC
                         bytes = Convert.FromBase64String(_fingers[i][j].Templates[1]);
                         Array.Copy(bytes, 0, temp, (j * 2 + 1) * TEMPLATE_SIZE, TEMPLATE_SIZE);
                     }
-                    Marshal.Copy(temp, 0, new IntPtr(ptrFingers.ToInt32() + count), temp.Length);
+                    Marshal.Copy(temp, 0, new IntPtr(ptrFingers.ToInt64() + count), temp.Length);
                     count += temp.Length;
 
                     user.Checksum = new UInt16[5];
@@ -275,7 +275,7 @@ namespace PrivaLia.FAC
                             user.Checksum[j / 2] += temp[j * TEMPLATE_SIZE + h];
                     }
 
-                    Marshal.StructureToPtr(user, new IntPtr(ptrUsers.ToInt32() + i * Marshal.SizeOf(typeof(BSSDK.BSUserHdrEx))), false);
+                    Marshal.StructureToPtr(user, new IntPtr(ptrUsers.ToInt64() + i * Marshal.SizeOf(typeof(BSSDK.BSUserHdrEx))), false);
                 }
 
                 BSSDK.EnrollMultipleUserEx(this.handle, _user.Length, ptrUsers, ptrFingers);
@@ -316,7 +316,7 @@ namespace PrivaLia.FAC
                 user.Password = new char[17];
                 Array.Copy(_user.Password.ToCharArray(), user.Password, (_user.Password.Length > 17) ? 17 : _user.Password.Length);
                 user.SecurityLevel = 0;
-                user.AdminLevel = (UInt16)((_user.SecurityLevel == User.SecurityLevels.Operator) ? 0xF1 : 0xF0);
+                user.AdminLevel = (UInt16)((_user.SecurityLevel == User.SecurityLevels.Normal) ? 0xF1 : 0xF0);
                 user.Disabled = !_user.Enabled;
                 user.NumOfFinger = (UInt16)_fingers.Length;
                 int count;
@@ -344,7 +344,7 @@ namespace PrivaLia.FAC
 
                 Marshal.StructureToPtr(user, ptrUsers, true);
                 count = BSSDK.EnrollUserEx(this.handle, ptrUsers, ptrFingers);
-                if (count != 0) throw new IxriTecException(Core.ErrorMessage.ERR_CANNOT_CREATE_USER, count);
+                if (count != 0) throw new IxriTecException(ErrorMessage.ERR_CANNOT_CREATE_USER, count);
             }
             catch (Exception exc)
             {
@@ -378,11 +378,11 @@ namespace PrivaLia.FAC
                 user = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(BSSDK.BSUserHdrEx)));
                 pinfo = Marshal.AllocHGlobal(7680);
                 int res;
-                if ((res = BSSDK.GetUserEx(this.handle, uint.Parse(_idUser), user, pinfo)) != 0) throw new IxriTecException(Core.ErrorMessage.ERR_CANNOT_SCHEDULE_USER, res);
+                if ((res = BSSDK.GetUserEx(this.handle, uint.Parse(_idUser), user, pinfo)) != 0) throw new IxriTecException(ErrorMessage.ERR_CANNOT_SCHEDULE_USER, res);
                 BSSDK.BSUserHdrEx _user = (BSSDK.BSUserHdrEx)Marshal.PtrToStructure(user, typeof(BSSDK.BSUserHdrEx));
                 _user.AccessGroupMask = (uint)((byte)_idSchedule << 24) | (uint)((byte)_idSchedule << 16) | (uint)((byte)_idSchedule << 8) | (uint)((byte)_idSchedule);
                 Marshal.StructureToPtr(_user, user, true);
-                if ((res = BSSDK.EnrollUserEx(this.handle, user, pinfo)) != 0) throw new IxriTecException(Core.ErrorMessage.ERR_CANNOT_SCHEDULE_USER, res);
+                if ((res = BSSDK.EnrollUserEx(this.handle, user, pinfo)) != 0) throw new IxriTecException(ErrorMessage.ERR_CANNOT_SCHEDULE_USER, res);
             }
             catch (Exception exc)
             {
@@ -439,7 +439,7 @@ namespace PrivaLia.FAC
                 schedule = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(BSSDK.BSTimeScheduleEx)));
                 Marshal.StructureToPtr(timeSchedule, schedule, true);
                 int res;
-                if ((res = BSSDK.AddTimeScheduleEx(this.handle, schedule)) != 0) throw new IxriTecException(Core.ErrorMessage.ERR_CANNOT_CREATE_SCHEDULE, res);
+                if ((res = BSSDK.AddTimeScheduleEx(this.handle, schedule)) != 0) throw new IxriTecException(ErrorMessage.ERR_CANNOT_CREATE_SCHEDULE, res);
             }
             catch (Exception exc)
             {
@@ -471,7 +471,7 @@ namespace PrivaLia.FAC
                 group = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(BSSDK.BSAccessGroupEx)));
                 Marshal.StructureToPtr(accessGroup, group, true);
                 int res;
-                if ((res = BSSDK.AddAccessGroupEx(this.handle, group)) != 0) throw new IxriTecException(Core.ErrorMessage.ERR_CANNOT_CREATE_SCHEDULE, res);
+                if ((res = BSSDK.AddAccessGroupEx(this.handle, group)) != 0) throw new IxriTecException(ErrorMessage.ERR_CANNOT_CREATE_SCHEDULE, res);
             }
             catch (Exception exc)
             {
@@ -671,7 +671,7 @@ namespace PrivaLia.FAC
         /// </summary>
         /// <param name="_key">0-15 index of device event</param>
         /// <param name="_event">Event informations</param>
-        public void SetEvent(int _key, Core.Event _event)
+        public void SetEvent(int _key, Event _event)
         {            
             IntPtr pStructure = IntPtr.Zero;
             try
@@ -704,14 +704,14 @@ namespace PrivaLia.FAC
         /// Set multi Event information.
         /// </summary>
         /// <param name="events"></param>
-        public void SetEvents(Core.EventRecord[] events)
+        public void SetEvents(EventRecord[] events)
         {
             // Disable Driver events because SetEvent method not working with events...            
             this.StopCaptureEvents();
 
             for (int i = 0; i < events.Length; i++)
             {
-                Core.EventRecord eventAtual = events[i];
+                EventRecord eventAtual = events[i];
 
                 this.SetEvent(eventAtual.Key, eventAtual.Event);
             }
@@ -722,9 +722,9 @@ namespace PrivaLia.FAC
         /// Get event information (customize text, controls input duration, relay...)
         /// </summary>
         /// <param name="_key">0-15 index of device event</param>
-        public Core.Event GetEvent(int _key)
+        public Event GetEvent(int _key)
         {
-            Core.Event _event;
+            Event _event;
 
             this.StopCaptureEvents();
 
@@ -736,7 +736,7 @@ namespace PrivaLia.FAC
                 if (err != 0) throw new IxriTecException(ErrorMessage.ERR_CANNOT_OPERATE, err);
                 BSSDK.BSTnaEventConfig configuration = (BSSDK.BSTnaEventConfig)Marshal.PtrToStructure(pStructure, typeof(BSSDK.BSTnaEventConfig));
 
-                _event = new Core.Event();
+                _event = new Event();
                 _event.enabled = configuration.enabled[_key] != 0;
                 _event.relay = configuration.useRelay[_key] != 0;
                 _event.message = new string(Encoding.Default.GetChars(configuration.eventStr, _key * 16, 16));
@@ -757,11 +757,11 @@ namespace PrivaLia.FAC
         /// <summary>
         /// Get all Events registered.
         /// </summary>
-        public Core.EventRecord[] GetEvents()
+        public EventRecord[] GetEvents()
         {
             this.StopCaptureEvents();
 
-            Core.EventRecord[] events = null;
+            EventRecord[] events = null;
 
             IntPtr pStructure = IntPtr.Zero;
             try
@@ -770,15 +770,15 @@ namespace PrivaLia.FAC
                 int err = BSSDK.ReadTnaEventConfig(this.handle, pStructure);
                 if (err != 0) throw new IxriTecException(ErrorMessage.ERR_CANNOT_OPERATE, err);
                 BSSDK.BSTnaEventConfig configuration = (BSSDK.BSTnaEventConfig)Marshal.PtrToStructure(pStructure, typeof(BSSDK.BSTnaEventConfig));
-                events = new Core.EventRecord[16];
+                events = new EventRecord[16];
                 for (int _key = 0; _key < 16; _key++)
                 {
-                    Core.Event _event = new Core.Event();
+                    Event _event = new Event();
                     _event.enabled = configuration.enabled[_key] != 0;
                     _event.relay = configuration.useRelay[_key] != 0;
                     _event.message = new string(Encoding.Default.GetChars(configuration.eventStr, _key * 16, 16));
 
-                    events[_key] = new Core.EventRecord(_key, _event);
+                    events[_key] = new EventRecord(_key, _event);
                 }
             }
             catch (Exception exc)

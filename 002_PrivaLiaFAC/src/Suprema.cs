@@ -1,5 +1,5 @@
 using System;
-using IxriTec.Core;
+using GarleLio;
 
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
@@ -148,7 +148,7 @@ namespace PrivaLia.FAC
 				schedule = new Schedule[count];
 				for (int i = 0; i < count; i++)
 				{
-					BSSDK.BSTimeScheduleEx s = (BSSDK.BSTimeScheduleEx)Marshal.PtrToStructure(new IntPtr(schedules.ToInt32() + i * Marshal.SizeOf(typeof(BSSDK.BSTimeScheduleEx))), typeof(BSSDK.BSTimeScheduleEx));
+					BSSDK.BSTimeScheduleEx s = (BSSDK.BSTimeScheduleEx)Marshal.PtrToStructure(new IntPtr(schedules.ToInt64() + i * Marshal.SizeOf(typeof(BSSDK.BSTimeScheduleEx))), typeof(BSSDK.BSTimeScheduleEx));
 
 					schedule[i].ID = s.ScheduleID;
 					schedule[i].Name = CopyFromFixedByteArray(s.Name);
@@ -407,7 +407,7 @@ namespace PrivaLia.FAC
 
 				for (int i = 0; i < count; i++)
 				{
-					BSSDK.BSLogRecord record = (BSSDK.BSLogRecord)Marshal.PtrToStructure(new IntPtr(ptr.ToInt32() + i * Marshal.SizeOf(typeof(BSSDK.BSLogRecord))), typeof(BSSDK.BSLogRecord));
+					BSSDK.BSLogRecord record = (BSSDK.BSLogRecord)Marshal.PtrToStructure(new IntPtr(ptr.ToInt64() + i * Marshal.SizeOf(typeof(BSSDK.BSLogRecord))), typeof(BSSDK.BSLogRecord));
 
 					if (	record.EventType != 55 &&
 							record.EventType != 56 &&
@@ -446,7 +446,7 @@ namespace PrivaLia.FAC
 
 		public void StartScan(ScanMode mode)
 		{
-			if(mode==ScanMode.GET_TEMPLATE)
+			if(mode==ScanMode.Enrollment)
 			{
 				if (scannerState.IsRunning) return;
 
@@ -503,7 +503,7 @@ namespace PrivaLia.FAC
 				byte[] templ= new byte[TEMPLATE_SIZE];
 				Marshal.Copy(templatePointer, templ, 0, TEMPLATE_SIZE);
 
-				if (scannerState.Mode == ScanMode.VERIFY_USER)
+				if (scannerState.Mode == ScanMode.Verification)
 				{
 					scannerState.StopWithSuccessUser(null);
 				}
@@ -667,7 +667,7 @@ namespace PrivaLia.FAC
 			System.Collections.Generic.List<LogItem> log = new System.Collections.Generic.List<LogItem>();
 			for (int i = 0; i < count; i++)
 			{
-				BSSDK.BSLogRecord record = (BSSDK.BSLogRecord)Marshal.PtrToStructure(new IntPtr(ptrCacheLogs.ToInt32() + i * Marshal.SizeOf(typeof(BSSDK.BSLogRecord))), typeof(BSSDK.BSLogRecord));
+				BSSDK.BSLogRecord record = (BSSDK.BSLogRecord)Marshal.PtrToStructure(new IntPtr(ptrCacheLogs.ToInt64() + i * Marshal.SizeOf(typeof(BSSDK.BSLogRecord))), typeof(BSSDK.BSLogRecord));
 
 				if (	record.EventType != 55 &&
 						record.EventType != 56 &&

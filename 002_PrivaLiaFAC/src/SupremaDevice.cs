@@ -1,4 +1,4 @@
-using IxriTec.Core;
+using GarleLio;
 
 
 namespace PrivaLia.FAC

@@ -1,7 +1,6 @@
-using IxriTec.Core;
+using GarleLio;
 
 
-using Suprema.UFScanner;
 
 namespace PrivaLia.FAC
 {

@@ -15,7 +15,7 @@ namespace PrivaLia.FAC
 
 			Console.WriteLine("Creating noticier...");
 			SupremaNotifier noticier=new SupremaNotifier(device);
-			noticier.LogCreated+=new IxriTec.Core.LogEventHandler(noticier_LogCreated);
+			noticier.LogCreated+=new GarleLio.LogEventHandler(noticier_LogCreated);
 			noticier.Start(1000);
 
 			Console.WriteLine("Waiting for log events... (press ENTER to stop)");
@@ -26,7 +26,7 @@ namespace PrivaLia.FAC
 			Console.ReadKey();
 		}
 
-		static void noticier_LogCreated(IxriTec.Core.LogItem item)
+		static void noticier_LogCreated(GarleLio.LogItem item)
 		{
 			Console.WriteLine("New log: userID={0}, time={1}, workCode={2}, access={3}",item.IDUser, item.Time, item.WorkCode, item.Access);
 		}
@@ -44,18 +44,18 @@ namespace PrivaLia.FAC
             device.Connect(ip);
 
             Console.WriteLine("Creating noticier...");
-            device.LogCreated += new IxriTec.Core.LogEventHandler(device_LogCreated);
+            device.LogCreated += new GarleLio.LogEventHandler(device_LogCreated);
 
             Console.WriteLine("Waiting for log events... (press ENTER to stop)");
             Console.ReadKey();
 
-            device.LogCreated -= new IxriTec.Core.LogEventHandler(device_LogCreated);
+            device.LogCreated -= new GarleLio.LogEventHandler(device_LogCreated);
 
             Console.WriteLine("Stopped event listening. (press ENTER to finish)");
             Console.ReadKey();
         }
 
-        static void device_LogCreated(IxriTec.Core.LogItem item)
+        static void device_LogCreated(GarleLio.LogItem item)
         {
             Console.WriteLine("New log: userID={0}, time={1}, workCode={2}, access={3}", item.IDUser, item.Time, item.WorkCode, item.Access);
         }

@@ -1,5 +1,5 @@
 using System.Threading;
-using IxriTec.Core;
+using GarleLio;
 
 namespace PrivaLia.FAC
 {

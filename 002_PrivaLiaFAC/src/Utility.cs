@@ -1,6 +1,6 @@
 namespace PrivaLia.FAC
 {
-	using IxriTec.Core;
+	using GarleLio;
 
 	[DriverName("suprema")]
 	public class Utility : IUtilityDevice

@@ -7,8 +7,8 @@ namespace PrivaLia.FAC
     using System.Text;
     using System.Collections.Generic;
 
-    using Suprema;
-    using Core;
+    using static BSSDK;
+    using GarleLio;
 
     /// <summary>
     /// 產品型號XPD0-D 模擬型號BEPLUS
@@ -157,10 +157,10 @@ namespace PrivaLia.FAC
                         }
                     }
 
-                    Marshal.Copy(templatesAsBytes, 0, new IntPtr(templates_memory.ToInt32() + templates_len), templatesAsBytes.Length);
+                    Marshal.Copy(templatesAsBytes, 0, new IntPtr(templates_memory.ToInt64() + templates_len), templatesAsBytes.Length);
                     templates_len += templatesAsBytes.Length;
 
-                    Marshal.StructureToPtr(user_hdr, new IntPtr(user_hdr_memory.ToInt32() + (i * (Marshal.SizeOf(typeof(BEUserHdr))))), false);
+                    Marshal.StructureToPtr(user_hdr, new IntPtr(user_hdr_memory.ToInt64() + (i * (Marshal.SizeOf(typeof(BEUserHdr))))), false);
                 }
 
                 if (EnrollMultipleUserBEPlus(handle, _user.Length, user_hdr_memory, templates_memory) != 0)
@@ -289,7 +289,7 @@ namespace PrivaLia.FAC
             this.StartCaptureEvents();
         }
 
-        public override Core.Fingerprints[] GetUserFingerprints(string _idUser)
+        public override Fingerprints[] GetUserFingerprints(string _idUser)
         {
             StopCaptureEvents();
             BEUserHdr user_hdr = new BEUserHdr();
@@ -316,8 +316,8 @@ namespace PrivaLia.FAC
 
                     byte[] templateA = new byte[TEMPLATE_SIZE];
                     byte[] templateB = new byte[TEMPLATE_SIZE];
-                    Marshal.Copy(new IntPtr(templates_memory_p.ToInt32() + (i * 2 * TEMPLATE_SIZE)), templateA, 0, TEMPLATE_SIZE);
-                    Marshal.Copy(new IntPtr(templates_memory_p.ToInt32() + ((i * 2 + 1) * TEMPLATE_SIZE)), templateB, 0, TEMPLATE_SIZE);
+                    Marshal.Copy(new IntPtr(templates_memory_p.ToInt64() + (i * 2 * TEMPLATE_SIZE)), templateA, 0, TEMPLATE_SIZE);
+                    Marshal.Copy(new IntPtr(templates_memory_p.ToInt64() + ((i * 2 + 1) * TEMPLATE_SIZE)), templateB, 0, TEMPLATE_SIZE);
                     fingerprint.Templates[0] = Convert.ToBase64String(templateA);
                     fingerprint.Templates[1] = Convert.ToBase64String(templateB);
 
@@ -360,12 +360,12 @@ namespace PrivaLia.FAC
                     throw new IxriTecException(ErrorMessage.ERR_CANNOT_GET_USER_INFO, ret);
                 }
                 user = new User();
-                BEUserHdr user_hdr = (BEUserHdr)Marshal.PtrToStructure(new IntPtr(user_memory.ToInt32()), typeof(BEUserHdr));
+                BEUserHdr user_hdr = (BEUserHdr)Marshal.PtrToStructure(new IntPtr(user_memory.ToInt64()), typeof(BEUserHdr));
                 user.ID = user_hdr.UserID.ToString() ?? "";
                 user.Name = "";
                 user.Password = new String(user_hdr.Password);
                 if (user.Password.EndsWith("\0")) user.Password = user.Password.Remove(user.Password.IndexOf('\0'));
-                user.SecurityLevel = user_hdr.AdminLevel == 0 ? Core.User.SecurityLevels.Normal : Core.User.SecurityLevels.Administrator;
+                user.SecurityLevel = user_hdr.AdminLevel == 0 ? User.SecurityLevels.Normal : User.SecurityLevels.Administrator;
                 user.Enabled = user_hdr.Disabled == 0 ? true : false;
                 user.Card = user_hdr.CardCustomID.ToString() + "|" + user_hdr.CardID.ToString();
             }
@@ -407,13 +407,13 @@ namespace PrivaLia.FAC
                 users = new User[numOfUser];
                 for (int i = 0; i < numOfUser; i++)
                 {
-                    BEUserHdr user_hdr = (BEUserHdr)Marshal.PtrToStructure(new IntPtr(user_memory.ToInt32() + (i * Marshal.SizeOf(typeof(BEUserHdr)))), typeof(BEUserHdr));
+                    BEUserHdr user_hdr = (BEUserHdr)Marshal.PtrToStructure(new IntPtr(user_memory.ToInt64() + (i * Marshal.SizeOf(typeof(BEUserHdr)))), typeof(BEUserHdr));
                     users[i] = new User();
                     users[i].ID = user_hdr.UserID.ToString() ?? "";
                     users[i].Name = "";
                     users[i].Password = new String(user_hdr.Password);
                     if (users[i].Password.EndsWith("\0")) users[i].Password = users[i].Password.Remove(users[i].Password.IndexOf('\0'));
-                    users[i].SecurityLevel = user_hdr.AdminLevel == 0 ? Core.User.SecurityLevels.Normal : Core.User.SecurityLevels.Administrator;
+                    users[i].SecurityLevel = user_hdr.AdminLevel == 0 ? User.SecurityLevels.Normal : User.SecurityLevels.Administrator;
                     users[i].Enabled = user_hdr.Disabled == 0 ? true : false;
                     users[i].Card = user_hdr.CardCustomID.ToString() + "|" + user_hdr.CardID.ToString();
                 }
@@ -494,7 +494,7 @@ namespace PrivaLia.FAC
             /* Disable captures a fingerprint. */
             if (ret != 0) tracer.TraceEvent(TraceEventType.Error, 0, "XpassDriver.StopIdentify error: Call to BSSDK.Disable({0}) returns {1}", this.handle, ret);
         }
-        public override void CreateSchedule(Core.Schedule _schedule)
+        public override void CreateSchedule(Schedule _schedule)
         {
             StopCaptureEvents();
             int ret = DeleteTimeScheduleEx(handle, _schedule.ID);
@@ -630,7 +630,7 @@ namespace PrivaLia.FAC
             throw new IxriTecException(ErrorMessage.ERR_NOT_IMPLEMENTED);
         }
 
-        public void SetEvent(int _key, Core.Event _event) 
+        public void SetEvent(int _key, Event _event) 
         {
             throw new IxriTecException(ErrorMessage.ERR_NOT_IMPLEMENTED);
         }
@@ -638,11 +638,11 @@ namespace PrivaLia.FAC
         {
             throw new IxriTecException(ErrorMessage.ERR_NOT_IMPLEMENTED);
         }
-        public Core.Event GetEvent(int _key) 
+        public Event GetEvent(int _key) 
         {
             throw new IxriTecException(ErrorMessage.ERR_NOT_IMPLEMENTED);
         }
-        public Core.EventRecord[] GetEvents() 
+        public EventRecord[] GetEvents() 
         {
             throw new IxriTecException(ErrorMessage.ERR_NOT_IMPLEMENTED);
         }
