@@ -9,6 +9,15 @@
  *   private info, configuration and log.
  * - OpenSocket to an address with no terminal fails; each open gives a new handle; a call on a
  *   closed or unknown handle fails (returns nonzero).
+ * - Activity at the terminals is read from the text file named by the environment variable
+ *   BSSDK_INPUT, as it grows (lines appended later are read by later calls to ReadLog, ReadLogCache,
+ *   ScanTemplate and BS_ReadCardIDEx). One happening a line, at the terminal whose address starts it:
+ *     <address> log <userID> <eventType> [<tnaEvent>]   an access event, e.g. 127.0.0.1 log 5 55
+ *         (recorded at the terminal's time; dropped while the terminal is disabled)
+ *     <address> finger <base64 of a 384-byte template>  what the next ScanTemplate returns
+ *     <address> card <customID> <cardID>                what the next BS_ReadCardIDEx returns
+ *   A line for an address with no terminal, or malformed, is dropped. ScanTemplate and
+ *   BS_ReadCardIDEx wait a few seconds for their input, without holding the lock.
  * - The structs are laid out sequentially, with the array sizes the drivers allocate; those with
  *   char arrays are CharSet.Unicode, the one char marshaling that round-trips under Mono.
  */
@@ -18,6 +27,7 @@ using System.IO;
 using System.Net;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Threading;
 
 namespace PrivaLia.FAC
 {
@@ -27,6 +37,7 @@ namespace PrivaLia.FAC
         const int ERROR_INVALID_USER_ID = -306;
         const int ERROR_NO_CARD = -315;
         const int TEMPLATE_SIZE = 384;
+        const int INPUT_TIMEOUT = 3000;  // Ms that ScanTemplate and BS_ReadCardIDEx wait for a finger or a card
         const string FIRMWARE_VERSION = "BSSDK stand-in 1.0";
 
         #region Structs
@@ -215,6 +226,10 @@ namespace PrivaLia.FAC
             public byte[] TnaEventConfig = new byte[Marshal.SizeOf(typeof(BSTnaEventConfig))];
             public Dictionary<int, byte[]> Configs = new Dictionary<int, byte[]>();
             public List<BSLogRecord> Log = new List<BSLogRecord>();
+            public DateTime DisabledUntil = DateTime.MinValue;
+            public byte[] Finger;
+            public uint? CardID;
+            public int CardCustomID;
 
             public Terminal(uint id, string address)
             {
@@ -224,6 +239,38 @@ namespace PrivaLia.FAC
                 this.Configs[112] = new byte[Marshal.SizeOf(typeof(BEConfigDataBLN))];
                 this.Configs[113] = new byte[Marshal.SizeOf(typeof(BESysInfoData))];
                 Encoding.ASCII.GetBytes(FIRMWARE_VERSION).CopyTo(this.Configs[113], 0);
+            }
+
+            /// <summary>
+            /// Takes one line of input: "log", "finger" or "card" and their values.
+            /// </summary>
+            public void Take(string[] words)
+            {
+                switch (words[1])
+                {
+                    case "log":
+                        if (DateTime.Now < this.DisabledUntil) return;
+
+                        BSLogRecord record = new BSLogRecord();
+                        record.UserID = uint.Parse(words[2]);
+                        record.EventType = byte.Parse(words[3]);
+                        record.TnaEvent = words.Length > 4 ? ushort.Parse(words[4]) : (ushort)0;
+                        record.EventTime = (int)(Seconds(DateTime.Now) + this.ClockOffset);
+                        this.Log.Add(record);
+                        foreach (KeyValuePair<int, Terminal> handle in handles)
+                        {
+                            if (handle.Value == this) logCaches[handle.Key].Add(record);
+                        }
+                        break;
+                    case "finger":
+                        byte[] template = Convert.FromBase64String(words[2]);
+                        if (template.Length == TEMPLATE_SIZE) this.Finger = template;
+                        break;
+                    case "card":
+                        this.CardCustomID = int.Parse(words[2]);
+                        this.CardID = uint.Parse(words[3]);
+                        break;
+                }
             }
 
             public uint IPAddr
@@ -259,6 +306,8 @@ namespace PrivaLia.FAC
         static readonly Dictionary<int, Terminal> handles = new Dictionary<int, Terminal>();
         static readonly Dictionary<int, List<BSLogRecord>> logCaches = new Dictionary<int, List<BSLogRecord>>();
         static int nextHandle = 1;
+        static readonly string inputFile = Environment.GetEnvironmentVariable("BSSDK_INPUT");
+        static long inputRead = 0;
 
         static BSSDK()
         {
@@ -272,6 +321,42 @@ namespace PrivaLia.FAC
             Terminal terminal;
             handles.TryGetValue(handle, out terminal);
             return terminal;
+        }
+
+        /// <summary>
+        /// Hands each complete line added to the input file since the last call to its terminal.
+        /// </summary>
+        static void ReadInput()
+        {
+            if (inputFile == null || !File.Exists(inputFile)) return;
+
+            byte[] input;
+            int length;
+            using (FileStream stream = new FileStream(inputFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+            {
+                if (stream.Length < inputRead) inputRead = 0;  // a new file is read from its start
+                stream.Position = inputRead;
+                input = new byte[stream.Length - inputRead];
+                length = stream.Read(input, 0, input.Length);
+            }
+
+            int end = length == 0 ? 0 : Array.LastIndexOf(input, (byte)'\n', length - 1) + 1;
+            inputRead += end;
+            foreach (string line in Encoding.UTF8.GetString(input, 0, end).Split('\n'))
+            {
+                string[] words = line.Split(new char[] { ' ', '\t', '\r' }, StringSplitOptions.RemoveEmptyEntries);
+                Terminal terminal = words.Length < 3 ? null : terminals.Find(t => t.Address == words[0]);
+                if (terminal == null) continue;
+
+                try
+                {
+                    terminal.Take(words);
+                }
+                catch (Exception)
+                {
+                    // A malformed line is dropped
+                }
+            }
         }
 
         static int Seconds(DateTime time)
@@ -363,12 +448,29 @@ namespace PrivaLia.FAC
 
         public static int Enable(int handle)
         {
-            lock (terminals) return Find(handle) == null ? ERROR : 0;
+            lock (terminals)
+            {
+                Terminal terminal = Find(handle);
+                if (terminal == null) return ERROR;
+
+                terminal.DisabledUntil = DateTime.MinValue;
+                return 0;
+            }
         }
 
+        /// <summary>
+        /// The terminal takes no access events until Enable or until timeout seconds have passed.
+        /// </summary>
         public static int Disable(int handle, int timeout)
         {
-            lock (terminals) return Find(handle) == null ? ERROR : 0;
+            lock (terminals)
+            {
+                Terminal terminal = Find(handle);
+                if (terminal == null) return ERROR;
+
+                terminal.DisabledUntil = DateTime.Now.AddSeconds(timeout);
+                return 0;
+            }
         }
 
         #endregion //Connection
@@ -754,6 +856,7 @@ namespace PrivaLia.FAC
         {
             lock (terminals)
             {
+                ReadInput();
                 Terminal terminal = Find(handle);
                 if (terminal == null) return ERROR;
 
@@ -792,6 +895,7 @@ namespace PrivaLia.FAC
         {
             lock (terminals)
             {
+                ReadInput();
                 if (Find(handle) == null) return ERROR;
 
                 numOfLog = 0;
@@ -804,12 +908,45 @@ namespace PrivaLia.FAC
 
         public static int ScanTemplate(int handle, IntPtr templateData)
         {
+            for (DateTime end = DateTime.Now.AddMilliseconds(INPUT_TIMEOUT); DateTime.Now < end; Thread.Sleep(100))
+            {
+                lock (terminals)
+                {
+                    ReadInput();
+                    Terminal terminal = Find(handle);
+                    if (terminal == null) return ERROR;
+
+                    if (terminal.Finger != null)
+                    {
+                        Marshal.Copy(terminal.Finger, 0, templateData, TEMPLATE_SIZE);
+                        terminal.Finger = null;
+                        return 0;
+                    }
+                }
+            }
             return ERROR;
         }
 
         public static int BS_ReadCardIDEx(int handle, ref uint cardID, ref int customID)
         {
-            lock (terminals) return Find(handle) == null ? ERROR : ERROR_NO_CARD;
+            for (DateTime end = DateTime.Now.AddMilliseconds(INPUT_TIMEOUT); DateTime.Now < end; Thread.Sleep(100))
+            {
+                lock (terminals)
+                {
+                    ReadInput();
+                    Terminal terminal = Find(handle);
+                    if (terminal == null) return ERROR;
+
+                    if (terminal.CardID != null)
+                    {
+                        cardID = terminal.CardID.Value;
+                        customID = terminal.CardCustomID;
+                        terminal.CardID = null;
+                        return 0;
+                    }
+                }
+            }
+            return ERROR_NO_CARD;
         }
 
         #endregion //Log, scan and card

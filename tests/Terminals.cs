@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Specialized;
+using System.IO;
 using System.Linq;
 using GarleLio;
 using Xunit;
@@ -15,16 +16,26 @@ namespace Tests
     static class Terminals
     {
         public static readonly DeviceFactory Factory;
+        static readonly string input = Path.GetTempFileName();
 
         static Terminals()
         {
             Environment.SetEnvironmentVariable("BSSDK_TERMINALS", string.Join(" ", Enumerable.Range(1, 30).Select(i => "127.0.0." + i)));
+            Environment.SetEnvironmentVariable("BSSDK_INPUT", input);
             Factory = new DeviceFactory(new StringCollection { "PrivaLia.FAC.dll" });
         }
 
         public static T Open<T>(string connectionString)
         {
             return (T)Factory.GetDevice(new ConnectionStringHandler(connectionString));
+        }
+
+        /// <summary>
+        /// Appends a line of terminal activity to the stand-in's input.
+        /// </summary>
+        public static void Feed(string line)
+        {
+            File.AppendAllText(input, line + "\n");
         }
     }
 }
