@@ -4,14 +4,15 @@ namespace PrivaLia.FAC
 {
 	public class SupremaNoticierTest
 	{
-		public static void Main()
+		public static void Main(string[] args)
 		{
 			// Upload parameters
-			string ip="192.168.1.200";
+			string ip=args.Length > 0 ? args[0] : "192.168.1.200";
 
 			Console.WriteLine("Connecting to device (ip={0})...", ip);
 			Suprema device = new BioStationDriver();
 			device.Connect(ip);
+			device.StopCaptureEvents();
 
 			Console.WriteLine("Creating noticier...");
 			SupremaNotifier noticier=new SupremaNotifier(device);
@@ -34,10 +35,10 @@ namespace PrivaLia.FAC
 
     public class SupremaNoticierTest2
     {
-        public static void Main()
+        public static void Main(string[] args)
         {
             // Upload parameters
-            string ip = "192.168.1.200";
+            string ip = args.Length > 0 ? args[0] : "192.168.1.200";
 
             Console.WriteLine("Connecting to device (ip={0})...", ip);
             Suprema device = new BioStationDriver();
