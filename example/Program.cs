@@ -12,6 +12,12 @@ namespace Example
     {
         static void Main(string[] args)
         {
+            if (args.Length == 0)
+            {
+                Console.WriteLine("Usage: Example.exe \"driver=<name>;ip=<address>\"");
+                return;
+            }
+
             DeviceFactory factory = new DeviceFactory(new StringCollection { "PrivaLia.FAC.dll" });
             IDevice device = factory.GetDevice(new ConnectionStringHandler(args[0]));
 

@@ -246,6 +246,7 @@ namespace GarleLio
 
                 // Wait seconds for a reply.
                 System.Net.NetworkInformation.PingReply reply = pingSender.Send(_ip, _timeout, buffer, options);
+                pingSender.Dispose();
 
                 if (reply.Status == System.Net.NetworkInformation.IPStatus.Success)
                     return true;

@@ -53,7 +53,7 @@ namespace GarleLio
                 if (item.Contains("="))
                 {
                     string[] pieces = item.Split('=');
-                    parameters.Add(pieces[0].Trim().ToLower(), pieces[1].Trim().ToLower());
+                    parameters[pieces[0].Trim().ToLower()] = pieces[1].Trim().ToLower();
                 }
             }
         }
@@ -243,7 +243,7 @@ namespace GarleLio
                             if (typeMatch == null || typeMatch(type))
                             {
                                 tracer.TraceInformation("DeviceFactory.ReloadDeviceTypes():     --> Success, driver name: {0}", driverName);
-                                deviceTypeDic.Add(driverName, type);
+                                deviceTypeDic[driverName] = type;
                             }
                         }
                     }
