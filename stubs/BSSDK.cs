@@ -8,7 +8,8 @@
  *   process: users and templates, time schedules, access groups, clock, relay, backgrounds,
  *   private info, configuration and log.
  * - OpenSocket to an address with no terminal fails; each open gives a new handle; a call on a
- *   closed or unknown handle fails (returns nonzero).
+ *   closed or unknown handle fails (returns nonzero). A terminal whose IP configuration is written
+ *   with its network disabled leaves the LAN.
  * - Activity at the terminals is read from the text file named by the environment variable
  *   BSSDK_INPUT, as it grows (lines appended later are read by later calls to ReadLog, ReadLogCache,
  *   ScanTemplate and BS_ReadCardIDEx). One happening a line, at the terminal whose address starts it:
@@ -139,7 +140,7 @@ namespace PrivaLia.FAC
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         public struct BSIPConfig
         {
-            public enum Type { BS_IP_DISABLE }
+            public enum Type { BS_IP_ETHERNET, BS_IP_DISABLE }
 
             public Type type;
             public bool dhcp;
@@ -399,6 +400,11 @@ namespace PrivaLia.FAC
                 handles[handle] = null;
                 return 0;
             }
+        }
+
+        public static int CloseInternalUDP(int handle)
+        {
+            lock (terminals) return handles.Remove(handle) ? 0 : ERROR;
         }
 
         public static int SearchDeviceInLAN(int handle, ref int numOfDevice, uint[] deviceIDs, int[] deviceTypes, uint[] deviceAddrs)
@@ -844,6 +850,7 @@ namespace PrivaLia.FAC
                 if (terminal == null) return ERROR;
 
                 terminal.Address = new string(ipConfig.address).TrimEnd('\0');
+                if (ipConfig.type == BSIPConfig.Type.BS_IP_DISABLE) terminals.Remove(terminal);  // off the network
                 return 0;
             }
         }

@@ -38,22 +38,59 @@ namespace Tests
             Assert.Empty(device.GetLog());
         }
 
-        [Fact]
-        public void LiveEventsReachLogCreatedAndSelectionEventsOnce()
+        [Theory]
+        [InlineData("driver=bioentryplus;ip=127.0.0.21")]
+        [InlineData("driver=biostation;ip=127.0.0.25")]
+        [InlineData("driver=biolitenet;ip=127.0.0.26")]
+        [InlineData("driver=xpass;ip=127.0.0.27")]
+        public void LiveEventsReachLogCreatedAndSelectionEventsOnce(string connectionString)
         {
-            Suprema device = Terminals.Open<Suprema>("driver=bioentryplus;ip=127.0.0.21");
+            Suprema device = Terminals.Open<Suprema>(connectionString);
+            string ip = new ConnectionStringHandler(connectionString)[ConnectionStringHandler.PARAM_NAME_IP];
             List<LogItem> created = new List<LogItem>();
             List<string> selected = new List<string>();
             device.LogCreated += item => { lock (created) created.Add(item); };
             device.SelectionEvents += (scanner, idUser, workCode, time, success) => { lock (selected) selected.Add(idUser + "/" + workCode + "/" + success); };
 
-            Terminals.Feed("127.0.0.21 log 9 39 4");
-            Terminals.Feed("127.0.0.21 log 0 40");
+            Terminals.Feed(ip + " log 9 39 4");
+            Terminals.Feed(ip + " log 0 40");
             WaitUntil(() => selected.Count == 2);
             Thread.Sleep(1500);
 
             Assert.Equal(new[] { "9", "0" }, created.Select(item => item.IDUser));
             Assert.Equal(new[] { "9/4/True", "/-1/False" }, selected);
+
+            // Each of these leaves capture on, once: empty reads, refused and failed calls, the clock and schedules
+            Action[] operations =
+            {
+                () => device.GetSchedules(),
+                () => device.Time = DateTime.Now,
+                () => device.GetUsers(),
+                () => device.GetUser("99"),
+                () => device.CreateUser(new User { ID = "98", Name = "", Password = "", Card = "x" }, new Fingerprints[0]),
+                () => device.DeleteSchedule(99),
+            };
+            foreach (Action operation in operations)
+            {
+                Try(operation);
+                Terminals.Feed(ip + " log 10 55");
+                int count = selected.Count + 1;
+                WaitUntil(() => selected.Count >= count);
+            }
+            Thread.Sleep(1500);
+
+            Assert.Equal(Enumerable.Repeat("10/0/True", operations.Length), selected.Skip(2));
+        }
+
+        static void Try(Action action)
+        {
+            try
+            {
+                action();
+            }
+            catch (Exception)
+            {
+            }
         }
 
         [Fact]
@@ -76,9 +113,17 @@ namespace Tests
             WaitUntil(() => scanned == 2);
             Assert.Equal(ScanResult.Error, device.GetLastResult());
 
+            int selected = 0;
+            device.SelectionEvents += (scanner, idUser, workCode, time, success) => Interlocked.Increment(ref selected);
             device.StartScan(ScanMode.Enrollment);
+            Thread.Sleep(500);
             device.CancelScan();
             Assert.False(device.IsRunning());
+
+            // A cancelled capture gives the terminal's access events back
+            Terminals.Feed("127.0.0.22 log 5 55");
+            WaitUntil(() => selected == 1);
+            Assert.Equal(1, selected);
         }
 
         [Fact]
@@ -100,10 +145,30 @@ namespace Tests
             WaitUntil(() => device.GetCardScanState() != 1);
             Assert.Equal(-315, device.GetCardScanState());
 
+            int selected = 0;
+            ((IScannerDevice)device).SelectionEvents += (scanner, idUser, workCode, time, success) => Interlocked.Increment(ref selected);
             device.CardScan();
+            Thread.Sleep(500);
             device.CancelCardScan();
             Thread.Sleep(3500);
             Assert.Equal(0, device.GetCardScanState());
+
+            // A cancelled card read gives the terminal's access events back
+            Terminals.Feed("127.0.0.23 log 5 55");
+            WaitUntil(() => selected == 1);
+            Assert.Equal(1, selected);
+
+            // A reader that fails gives its error as the scan's state, and no unhandled exception
+            object unhandled = null;
+            UnhandledExceptionEventHandler onUnhandled = (sender, e) => unhandled = e.ExceptionObject;
+            AppDomain.CurrentDomain.UnhandledException += onUnhandled;
+            ((INetDevice)device).Disconnect();
+            device.CardScan();
+            WaitUntil(() => device.GetCardScanState() != 1);
+            Thread.Sleep(500);
+            AppDomain.CurrentDomain.UnhandledException -= onUnhandled;
+            Assert.Equal(-1, device.GetCardScanState());
+            Assert.Null(unhandled);
         }
 
         [Fact]

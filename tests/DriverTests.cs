@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Runtime.InteropServices;
 using GarleLio;
 using PrivaLia.FAC;
 using Xunit;
@@ -56,6 +57,28 @@ namespace Tests
             return schedule;
         }
 
+        /// <summary>
+        /// The header that the terminal keeps for a user, read through the SDK: a BSUserHdrEx or a BEUserHdr.
+        /// </summary>
+        static object StoredHeader(string connectionString, string id)
+        {
+            int handle = 0;
+            BSSDK.OpenSocket(new ConnectionStringHandler(connectionString)[ConnectionStringHandler.PARAM_NAME_IP], 0, ref handle);
+            IntPtr header = Marshal.AllocHGlobal(1024);
+            try
+            {
+                if (BSSDK.GetUserEx(handle, uint.Parse(id), header, IntPtr.Zero) == 0)
+                    return Marshal.PtrToStructure(header, typeof(BSSDK.BSUserHdrEx));
+                Assert.Equal(0, BSSDK.GetUserInfoBEPlus(handle, uint.Parse(id), header));
+                return Marshal.PtrToStructure(header, typeof(BSSDK.BEUserHdr));
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(header);
+                BSSDK.CloseSocket(handle);
+            }
+        }
+
         static void AssertError(ErrorMessage expected, Action action)
         {
             IxriTecException exception = Assert.Throws<IxriTecException>(action);
@@ -105,6 +128,12 @@ namespace Tests
                 }
                 Fingerprints[] readFingers = device.GetUserFingerprints(users[i].ID);
                 Assert.Equal(fingers[i].Select(f => f.Templates), readFingers.Select(f => f.Templates));
+
+                // Each finger's checksum sums the bytes of its own two templates
+                object header = StoredHeader(connectionString, users[i].ID);
+                ushort[] checksums = header is BSSDK.BEUserHdr ? ((BSSDK.BEUserHdr)header).FingerChecksum : ((BSSDK.BSUserHdrEx)header).Checksum;
+                for (int j = 0; j < fingers[i].Length; j++)
+                    Assert.Equal((ushort)fingers[i][j].Templates.SelectMany(Convert.FromBase64String).Sum(b => b), checksums[j]);
             }
             Assert.Equal(3, device.GetUsersCount());
             Assert.Equal(10, device.GetTemplatesCount());
@@ -118,6 +147,10 @@ namespace Tests
             Assert.Equal(3, device.GetUsersCount());
             Generic.DeleteAllUsers(device);
             Assert.Equal(0, device.GetUsersCount());
+
+            device.Disconnect();
+            AssertError(ErrorMessage.ERR_CANNOT_CREATE_USER, () => device.CreateUsers(users, fingers));
+            Assert.False(device.DeleteAllUsers());
         }
 
         [Theory]
@@ -146,6 +179,8 @@ namespace Tests
 
             device.SetUserSchedule("7", 5);
             Assert.Equal(fingers.Select(f => f.Templates), device.GetUserFingerprints("7").Select(f => f.Templates));
+            object header = StoredHeader(connectionString, "7");
+            if (header is BSSDK.BEUserHdr) Assert.Equal(0xFFFFFF05u, ((BSSDK.BEUserHdr)header).AccessGroupMask);  // group 5, no others
 
             device.DeleteSchedule(3);
             Assert.Equal(new[] { 5 }, device.GetSchedules().Select(s => s.ID));
@@ -194,6 +229,9 @@ namespace Tests
 
             device.SetBackground(new byte[] { 1, 2, 3 });
             device.SetUserInfo("7", "Ventas", "Hola", 5, new byte[] { 4, 5 });
+
+            ((INetDevice)device).Disconnect();
+            AssertError(ErrorMessage.ERR_CANNOT_OPERATE, () => device.SetUserInfo("7", "Ventas", "Hola", 5, null));
         }
 
         [Theory]

@@ -150,7 +150,7 @@ namespace PrivaLia.FAC
 
                         for (int k = 0; k < TEMPLATE_SIZE; k++)
                         {
-                            user.FingerChecksum[j / 2] = (ushort)(user.FingerChecksum[j / 2] + data[k]);
+                            user.FingerChecksum[j / 2] = (ushort)(user.FingerChecksum[j / 2] + data[j * TEMPLATE_SIZE + k]);
                         }
                     }
 
@@ -168,10 +168,10 @@ namespace PrivaLia.FAC
             {
                 if (pUser != IntPtr.Zero) Marshal.FreeHGlobal(pUser);
                 if (pTemplates != (IntPtr)0) Marshal.FreeHGlobal(pTemplates);
-            }
 
-            //Se reinician los eventos
-            StartCaptureEvents();
+                //Se reinician los eventos
+                StartCaptureEvents();
+            }
         }
 
         /// <summary>
@@ -181,9 +181,6 @@ namespace PrivaLia.FAC
         /// <seealso cref="User"/>
         public override void CreateUser(User _user, Fingerprints[] _fingers)
         {
-            //Se paran los eventos
-            StopCaptureEvents();
-
             //Se construye el usuario
             BSSDK.BEUserHdr user = new BSSDK.BEUserHdr();
             user.Version = 1;
@@ -223,6 +220,9 @@ namespace PrivaLia.FAC
             //Si la contraseña está definida
             if (_user.Password != null) Array.Copy(_user.Password.ToCharArray(), user.Password, _user.Password.Length > 15 ? 15 : _user.Password.Length);
 
+            //Se paran los eventos
+            StopCaptureEvents();
+
             IntPtr pFinger = IntPtr.Zero;
             IntPtr pUser = IntPtr.Zero;
             try
@@ -249,7 +249,7 @@ namespace PrivaLia.FAC
 
                     for (int j = 0; j < TEMPLATE_SIZE; j++)
                     {
-                        user.FingerChecksum[i / 2] = (ushort)(user.FingerChecksum[i / 2] + data[j]);
+                        user.FingerChecksum[i / 2] = (ushort)(user.FingerChecksum[i / 2] + data[i * TEMPLATE_SIZE + j]);
                     }
                 }
 
@@ -271,10 +271,10 @@ namespace PrivaLia.FAC
                 //Se libera la memoria
                 if (pFinger != IntPtr.Zero) Marshal.FreeHGlobal(pFinger);
                 if (pUser != IntPtr.Zero) Marshal.FreeHGlobal(pUser);
-            }
 
-            //Se reinician los eventos
-            StartCaptureEvents();
+                //Se reinician los eventos
+                StartCaptureEvents();
+            }
         }
 
         /// <summary>
@@ -362,10 +362,10 @@ namespace PrivaLia.FAC
                 //Se libera la memoria
                 if (pUser != IntPtr.Zero) Marshal.FreeHGlobal(pUser);
                 if (pFinger != IntPtr.Zero) Marshal.FreeHGlobal(pFinger);
-            }
 
-            //Se reinician los eventos
-            StartCaptureEvents();
+                //Se reinician los eventos
+                StartCaptureEvents();
+            }
 
             return fingers.ToArray();
         }
@@ -398,7 +398,6 @@ namespace PrivaLia.FAC
 
                 if (result == -306)
                 {
-                    StartCaptureEvents();
                     return new User();
                 }
                 else if (result != 0) throw new IxriTecException(ErrorMessage.ERR_CANNOT_GET_USER_INFO, result);
@@ -421,10 +420,10 @@ namespace PrivaLia.FAC
             {
                 //Se libera la memoria
                 if (pUser != IntPtr.Zero) Marshal.FreeHGlobal(pUser);
-            }
 
-            //Se reinician los eventos
-            StartCaptureEvents();
+                //Se reinician los eventos
+                StartCaptureEvents();
+            }
 
             return user;
         }
@@ -446,15 +445,15 @@ namespace PrivaLia.FAC
             int userCount = 0;
             int startPos = 0;
 
-            //Se obtiene los usuarios en memoria
-            int result = BSSDK.GetUserDBInfo(handle, ref userCount, ref startPos);
-            if (result != 0) throw new IxriTecException(ErrorMessage.ERR_CANNOT_GET_USER_INFO, result);
-
             IntPtr pUser = IntPtr.Zero;
             User[] users = null;
 
             try
             {
+                //Se obtiene los usuarios en memoria
+                int result = BSSDK.GetUserDBInfo(handle, ref userCount, ref startPos);
+                if (result != 0) throw new IxriTecException(ErrorMessage.ERR_CANNOT_GET_USER_INFO, result);
+
                 //Se reserva la memoria
                 pUser = Marshal.AllocHGlobal(userCount * Marshal.SizeOf(typeof(BSSDK.BEUserHdr)));
 
@@ -463,7 +462,6 @@ namespace PrivaLia.FAC
 
                 if (result == -306)
                 {
-                    StartCaptureEvents();
                     return new User[0];
                 }
                 else if (result != 0) throw new IxriTecException(ErrorMessage.ERR_CANNOT_GET_USER_INFO, result);
@@ -489,10 +487,10 @@ namespace PrivaLia.FAC
             {
                 //Se libera la memoria
                 if (pUser != IntPtr.Zero) Marshal.FreeHGlobal(pUser);
-            }
 
-            //Se reinician los eventos
-            StartCaptureEvents();
+                //Se reinician los eventos
+                StartCaptureEvents();
+            }
 
             return users;
         }
@@ -531,7 +529,7 @@ namespace PrivaLia.FAC
                 if ((result = BSSDK.GetUserBEPlus(handle, uint.Parse(_idUser), pUser, templates)) != 0) throw new IxriTecException(ErrorMessage.ERR_CANNOT_SCHEDULE_USER, result);
 
                 BSSDK.BEUserHdr user = (BSSDK.BEUserHdr)Marshal.PtrToStructure(pUser, typeof(BSSDK.BEUserHdr));
-                user.AccessGroupMask = (byte)_idSchedule;
+                user.AccessGroupMask = 0xFFFFFF00 | (byte)_idSchedule;
                 Marshal.StructureToPtr(user, pUser, true);
 
                 if (BSSDK.EnrollUserBEPlus(handle, pUser, templates) != 0) throw new IxriTecException(ErrorMessage.ERR_CANNOT_SCHEDULE_USER);
@@ -541,10 +539,10 @@ namespace PrivaLia.FAC
                 //Se libera la memoria
                 if (pUser != IntPtr.Zero) Marshal.FreeHGlobal(pUser);
                 if (templates != IntPtr.Zero) Marshal.FreeHGlobal(templates);
-            }
 
-            //Se reinician los eventos
-            StartCaptureEvents();
+                //Se reinician los eventos
+                StartCaptureEvents();
+            }
         }
 
         /// <summary>
@@ -660,10 +658,10 @@ namespace PrivaLia.FAC
                 //Se libera la memoria
                 if (pTimeScheduleX != IntPtr.Zero) Marshal.FreeHGlobal(pTimeScheduleX);
                 if (pAccessGroupEX != IntPtr.Zero) Marshal.FreeHGlobal(pAccessGroupEX);
-            }
 
-            //Se reinician los eventos
-            StartCaptureEvents();
+                //Se reinician los eventos
+                StartCaptureEvents();
+            }
         }
 
         /// <summary>
@@ -709,10 +707,11 @@ namespace PrivaLia.FAC
             {
                 //Se libera la memoria
                 if (pConfigData != IntPtr.Zero) Marshal.FreeHGlobal(pConfigData);
-            }
+                BSSDK.CloseInternalUDP(usocket);
 
-            //Se reinician los eventos
-            StartCaptureEvents();
+                //Se reinician los eventos
+                StartCaptureEvents();
+            }
         }
 
         public override string GetFirmwareVersion()

@@ -118,14 +118,14 @@ namespace PrivaLia.FAC
 
             StopCaptureEvents();
 
-            int ret = BSSDK.GetUserDBInfo(handle, ref size, ref count);
-            if (ret != 0)
-                throw new IxriTecException(ErrorMessage.ERR_CANNOT_GET_USER_INFO, ret);
-
             IntPtr ptrUsers = IntPtr.Zero;
             User[] users = null;
             try
             {
+                int ret = BSSDK.GetUserDBInfo(handle, ref size, ref count);
+                if (ret != 0)
+                    throw new IxriTecException(ErrorMessage.ERR_CANNOT_GET_USER_INFO, ret);
+
                 //http://www.supremainc.com/en/support/document_library/biolite_net/?mod=document&uid=15405
                 //Pareces que no se puede liberar, más copias, supongo...
                 ptrUsers = Marshal.AllocHGlobal(size * Marshal.SizeOf(typeof(BSSDK.BEUserHdr)));
@@ -318,8 +318,6 @@ namespace PrivaLia.FAC
         }
         public override void CreateUser(User _user, Fingerprints[] _fingers)
         {
-            StopCaptureEvents();
-
             //Algunos parámetros no nulos
             //http://www.supremainc.com/en/support/document_library/biolite_net/?mod=document&uid=15405
             //Faltan algunos, pero viene en el header
@@ -358,6 +356,7 @@ namespace PrivaLia.FAC
             if (_user.Password != null)
                 Array.Copy(_user.Password.ToCharArray(), beUser.Password, _user.Password.Length > 15 ? 15 : _user.Password.Length);
 
+            StopCaptureEvents();
 
             IntPtr ptrTemplates = IntPtr.Zero;
             IntPtr ptrUser = IntPtr.Zero;
@@ -425,7 +424,7 @@ namespace PrivaLia.FAC
                 }
 
                 BSSDK.BEUserHdr beUser = (BSSDK.BEUserHdr)Marshal.PtrToStructure(ptrUser, typeof(BSSDK.BEUserHdr));
-                beUser.AccessGroupMask = (byte)_idSchedule;
+                beUser.AccessGroupMask = 0xFFFFFF00 | (byte)_idSchedule;
                 Marshal.StructureToPtr(beUser, ptrUser, true);
 
                 if (BSSDK.EnrollUserBEPlus(handle, ptrUser, ptrTemplates) != 0)
@@ -605,6 +604,7 @@ namespace PrivaLia.FAC
 
         public override void StartCaptureEvents()
         {
+            LogCreated -= Suprema_LogCreated;  // never twice
             LogCreated += Suprema_LogCreated;
         }
         public override void StopCaptureEvents()
@@ -615,9 +615,15 @@ namespace PrivaLia.FAC
         public override void SetIP(String _ip)
         {
             StopCaptureEvents();
-            config.ConfigData.ipAddr = (uint)IPAddress.Parse(_ip).Address;
-            config.Save();
-            StartCaptureEvents();
+            try
+            {
+                config.ConfigData.ipAddr = (uint)IPAddress.Parse(_ip).Address;
+                config.Save();
+            }
+            finally
+            {
+                StartCaptureEvents();
+            }
         }
         public void SetBackground(byte[] _image)
         {
@@ -657,13 +663,18 @@ namespace PrivaLia.FAC
         {
             StopCaptureEvents();
 
-            for (int i = 0; i < events.Length; ++i)
+            try
             {
-                EventRecord record = events[i];
-                SetEvent(record.Key, record.Event);
+                for (int i = 0; i < events.Length; ++i)
+                {
+                    EventRecord record = events[i];
+                    SetEvent(record.Key, record.Event);
+                }
             }
-
-            StartCaptureEvents();
+            finally
+            {
+                StartCaptureEvents();
+            }
         }
 
 
@@ -672,7 +683,7 @@ namespace PrivaLia.FAC
             StopCaptureEvents();
             Event event_ = new Event();
             event_.enabled = config.ConfigData.tnaEventConfig.enabled[_key] == 1;
-            event_.message = new string(Encoding.Unicode.GetChars(config.ConfigData.tnaEventConfig.eventStr, _key * 16, 16));
+            event_.message = new string(Encoding.Unicode.GetChars(config.ConfigData.tnaEventConfig.eventStr, _key * 16, 16)).TrimEnd('\0');
             event_.relay = config.ConfigData.tnaEventConfig.useRelay[_key] == 1;
             StartCaptureEvents();
             return event_;
@@ -687,7 +698,7 @@ namespace PrivaLia.FAC
             {
                 Event event_ = new Event();
                 event_.enabled = config.ConfigData.tnaEventConfig.enabled[i] == 1;
-                event_.message = new string(Encoding.Unicode.GetChars(config.ConfigData.tnaEventConfig.eventStr, i * 16, 16));
+                event_.message = new string(Encoding.Unicode.GetChars(config.ConfigData.tnaEventConfig.eventStr, i * 16, 16)).TrimEnd('\0');
                 event_.relay = config.ConfigData.tnaEventConfig.useRelay[i] == 1;
                 events[i] = new EventRecord(i, event_);
             }
@@ -700,9 +711,15 @@ namespace PrivaLia.FAC
         public bool DeleteEvent(int _key)
         {
             StopCaptureEvents();
-            config.ConfigData.tnaEventConfig.enabled[_key] = 0;
-            config.Save();
-            StartCaptureEvents();
+            try
+            {
+                config.ConfigData.tnaEventConfig.enabled[_key] = 0;
+                config.Save();
+            }
+            finally
+            {
+                StartCaptureEvents();
+            }
             return true;
         }
 

@@ -51,6 +51,7 @@ namespace PrivaLia.FAC
         /// </summary>
         public override void StartCaptureEvents()
         {
+            this.LogCreated -= Suprema_LogCreated;  // never twice
             this.LogCreated += Suprema_LogCreated;
         }
         /// <summary>
@@ -122,18 +123,17 @@ namespace PrivaLia.FAC
             int nextId = 0;
             BSSDK.Disable(this.handle, 20);
 
-            int res = BSSDK.GetUserDBInfo(this.handle, ref numUsers, ref nextId);
-            if (res != 0) throw new IxriTecException(ErrorMessage.ERR_CANNOT_GET_USER_INFO, res);
-
             IntPtr pUsers; pUsers = IntPtr.Zero;
             User[] users = null;
             try
             {
+                int res = BSSDK.GetUserDBInfo(this.handle, ref numUsers, ref nextId);
+                if (res != 0) throw new IxriTecException(ErrorMessage.ERR_CANNOT_GET_USER_INFO, res);
+
                 pUsers = Marshal.AllocHGlobal(numUsers * Marshal.SizeOf(typeof(BSSDK.BSUserHdrEx)));
                 res = BSSDK.GetAllUserInfoEx(this.handle, pUsers, ref numUsers);
                 if (res == -306) return new User[0];
                 if (res != 0) throw new IxriTecException(ErrorMessage.ERR_CANNOT_GET_USER_INFO, res);
-                BSSDK.Enable(this.handle);
 
                 users = new User[numUsers];
                 for (int i = 0; i < numUsers; i++)
@@ -158,10 +158,11 @@ namespace PrivaLia.FAC
             }
             finally
             {
+                BSSDK.Enable(this.handle);
+                this.StartCaptureEvents();
                 if (pUsers != IntPtr.Zero) Marshal.FreeHGlobal(pUsers);
             }
 
-            this.StartCaptureEvents();
             return users;
         }
         /// <summary>
@@ -278,7 +279,8 @@ namespace PrivaLia.FAC
                     Marshal.StructureToPtr(user, new IntPtr(ptrUsers.ToInt64() + i * Marshal.SizeOf(typeof(BSSDK.BSUserHdrEx))), false);
                 }
 
-                BSSDK.EnrollMultipleUserEx(this.handle, _user.Length, ptrUsers, ptrFingers);
+                int res;
+                if ((res = BSSDK.EnrollMultipleUserEx(this.handle, _user.Length, ptrUsers, ptrFingers)) != 0) throw new IxriTecException(ErrorMessage.ERR_CANNOT_CREATE_USER, res);
             }
             catch (Exception exc)
             {
@@ -549,7 +551,7 @@ namespace PrivaLia.FAC
             parameter.subnetmask = new char[32];
             parameter.dhcp = false;
             parameter.port = (uint)GetDefaultPort();
-            parameter.type = BSSDK.BSIPConfig.Type.BS_IP_DISABLE;
+            parameter.type = BSSDK.BSIPConfig.Type.BS_IP_ETHERNET;
 
             for (int i = 0, l = Math.Min(32, _ip.ToCharArray().Length); i < l; i++) parameter.address[i] = _ip.ToCharArray()[i];
             for (int i = 0, l = Math.Min(32, "0.0.0.0".ToCharArray().Length); i < l; i++) parameter.gateway[i] = "0.0.0.0".ToCharArray()[i];
@@ -588,16 +590,17 @@ namespace PrivaLia.FAC
         /// <param name="_image"></param>
         public void SetBackground(byte[] _image)
         {
-            this.StopCaptureEvents();
-            
             string path = Path.GetTempFileName();
             FileStream fs = File.OpenWrite(path);
             fs.Write(_image, 0, _image.Length);
             fs.Close();
+
+            this.StopCaptureEvents();
             int res;
             if ((res = BSSDK.SetBackground(this.handle, 0, path)) != 0)
             {
                 File.Delete(path);
+                this.StartCaptureEvents();
                 throw new IxriTecException(ErrorMessage.ERR_CANNOT_OPERATE, res);
             }
             File.Delete(path);
@@ -646,6 +649,7 @@ namespace PrivaLia.FAC
                 if ((res = BSSDK.SetPrivateInfo(this.handle, 0, ptr, path)) != 0)
                 {
                     if (path != "") File.Delete(path);
+                    throw new IxriTecException(ErrorMessage.ERR_CANNOT_OPERATE, res);
                 }
                 if (path != "") File.Delete(path);
             }
@@ -709,14 +713,19 @@ namespace PrivaLia.FAC
             // Disable Driver events because SetEvent method not working with events...            
             this.StopCaptureEvents();
 
-            for (int i = 0; i < events.Length; i++)
+            try
             {
-                EventRecord eventAtual = events[i];
+                for (int i = 0; i < events.Length; i++)
+                {
+                    EventRecord eventAtual = events[i];
 
-                this.SetEvent(eventAtual.Key, eventAtual.Event);
+                    this.SetEvent(eventAtual.Key, eventAtual.Event);
+                }
             }
-
-            this.StartCaptureEvents();
+            finally
+            {
+                this.StartCaptureEvents();
+            }
         }
         /// <summary>
         /// Get event information (customize text, controls input duration, relay...)
@@ -739,7 +748,7 @@ namespace PrivaLia.FAC
                 _event = new Event();
                 _event.enabled = configuration.enabled[_key] != 0;
                 _event.relay = configuration.useRelay[_key] != 0;
-                _event.message = new string(Encoding.Default.GetChars(configuration.eventStr, _key * 16, 16));
+                _event.message = new string(Encoding.Default.GetChars(configuration.eventStr, _key * 16, 16)).TrimEnd('\0');
             }
             catch (Exception exc)
             {
@@ -776,7 +785,7 @@ namespace PrivaLia.FAC
                     Event _event = new Event();
                     _event.enabled = configuration.enabled[_key] != 0;
                     _event.relay = configuration.useRelay[_key] != 0;
-                    _event.message = new string(Encoding.Default.GetChars(configuration.eventStr, _key * 16, 16));
+                    _event.message = new string(Encoding.Default.GetChars(configuration.eventStr, _key * 16, 16)).TrimEnd('\0');
 
                     events[_key] = new EventRecord(_key, _event);
                 }
@@ -787,10 +796,10 @@ namespace PrivaLia.FAC
             }
             finally
             {
+                this.StartCaptureEvents();
+
                 if (pStructure != IntPtr.Zero) Marshal.FreeHGlobal(pStructure);
             }
-
-            this.StartCaptureEvents();
 
             return events;
         }

@@ -70,8 +70,10 @@ namespace PrivaLia.FAC
 			if ((error = BSSDK.SearchDeviceInLAN(_handle, ref length, ids, iptype, ip))
 				!= 0)
 			{
+				BSSDK.CloseInternalUDP(_handle);
 				throw new IxriTecException(ErrorMessage.ERR_CANNOT_OPERATE, error);
 			}
+			BSSDK.CloseInternalUDP(_handle);
 
 			for (int i = 0; i < length; i++)
 			{
@@ -199,10 +201,12 @@ namespace PrivaLia.FAC
 			int error;
 			if ((error = BSSDK.DeleteTimeScheduleEx(handle, (int)_id)) != 0)
 			{
+				StartCaptureEvents();
 				throw new IxriTecException(ErrorMessage.ERR_CANNOT_DELETE_SCHEDULE, error);
 			}
 			if ((error = BSSDK.DeleteAccessGroupEx(handle, (int)_id)) != 0)
 			{
+				StartCaptureEvents();
 				throw new IxriTecException(ErrorMessage.ERR_CANNOT_DELETE_SCHEDULE, error);
 			}
 
@@ -215,10 +219,14 @@ namespace PrivaLia.FAC
 			int error;
 			if ((error = BSSDK.DeleteAllTimeScheduleEx(handle)) != 0)
 			{
+				StartCaptureEvents();
 				throw new IxriTecException(ErrorMessage.ERR_CANNOT_DELETE_SCHEDULE, error);
 			}
 			if ((error = BSSDK.DeleteAllAccessGroupEx(handle)) != 0)
+			{
+				StartCaptureEvents();
 				throw new IxriTecException(ErrorMessage.ERR_CANNOT_DELETE_SCHEDULE, error);
+			}
 
 			StartCaptureEvents();
 		}
@@ -263,7 +271,7 @@ namespace PrivaLia.FAC
 				tracer.TraceEvent(TraceEventType.Error, 0, "Suprema.DeleteAllUsers error: Cannot delete all users, error {0}", error);
 
 			StartCaptureEvents();
-			return true;
+			return (error==0);
         }
 
 		public int GetTemplatesCount()
@@ -358,6 +366,7 @@ namespace PrivaLia.FAC
 
 				if (BSSDK.GetTime(handle, ref seconds) != 0) 
 				{
+					StartCaptureEvents();
 					throw new IxriTecException(ErrorMessage.ERR_CANNOT_GET_TIME);
 				}
 
@@ -373,6 +382,7 @@ namespace PrivaLia.FAC
 
 				if (BSSDK.SetTime(handle, seconds) != 0) 
 				{
+					StartCaptureEvents();
 					throw new IxriTecException(ErrorMessage.ERR_CANNOT_SET_TIME);
 				}
 				StartCaptureEvents();
@@ -385,9 +395,9 @@ namespace PrivaLia.FAC
 			StopCaptureEvents();
 			int count = 0;
 			int error = BSSDK.DeleteAllLog(handle, 0, ref count);
+			StartCaptureEvents();
 			if (error != 0) throw new IxriTecException(ErrorMessage.ERR_CANNOT_CLEAR_LOG, error);
 
-			StartCaptureEvents();
 			return;
 		}
 
@@ -431,9 +441,9 @@ namespace PrivaLia.FAC
 			finally
 			{
 				if (ptr != IntPtr.Zero) Marshal.FreeHGlobal(ptr);
+				StartCaptureEvents();
 			}
 
-			StartCaptureEvents();
 			return log.ToArray();
 		}
 
@@ -516,11 +526,10 @@ namespace PrivaLia.FAC
 			finally
 			{
 				if (templatePointer != IntPtr.Zero) Marshal.FreeHGlobal(templatePointer);
+				StartCaptureEvents();
 			}
 
 			NotifyScanned(null);
-
-			StartCaptureEvents();
 		}
 
 		public event SelectionEventsEventHandler SelectionEvents;
@@ -535,12 +544,18 @@ namespace PrivaLia.FAC
 
 			int error;
 			if((error=BSSDK.DoorControl(handle, 2, true)) != 0)
+			{
+				StartCaptureEvents();
 				throw new IxriTecException(ErrorMessage.ERR_CANNOT_OPERATE, error);
+			}
 
 			System.Threading.Thread.Sleep(_time);
 		
 			if((error=BSSDK.DoorControl(handle, 2, false)) != 0)
+			{
+				StartCaptureEvents();
 				throw new IxriTecException(ErrorMessage.ERR_CANNOT_OPERATE, error);
+			}
 
 			StartCaptureEvents();
 		}
@@ -550,7 +565,14 @@ namespace PrivaLia.FAC
 	private void ReadCardThreadfunc() 
 		{
             CardState = 1; // In progress
-            CardNumber = ReadCard();
+            try
+            {
+                CardNumber = ReadCard();
+            }
+            catch (IxriTecException)
+            {
+                // CardState keeps the reader's error code
+            }
         }
         public uint ReadCard()
 		{
@@ -558,7 +580,15 @@ namespace PrivaLia.FAC
             uint cardID = 0;
             int customID = 0;
 
-            Int32 readCardIDResult=BSSDK.BS_ReadCardIDEx(handle,ref cardID, ref customID);
+            Int32 readCardIDResult;
+            try
+            {
+                readCardIDResult=BSSDK.BS_ReadCardIDEx(handle,ref cardID, ref customID);
+            }
+            finally
+            {
+                StartCaptureEvents();
+            }
 
             if (readCardIDResult==0)
             {
@@ -574,8 +604,6 @@ namespace PrivaLia.FAC
                 CardState = readCardIDResult;
                 throw new IxriTecException(ErrorMessage.ERR_CANNOT_OPERATE, readCardIDResult);
             }
-
-            StartCaptureEvents();
 
 			CustomIDCard = customID.ToString();
             return cardID;
@@ -609,15 +637,16 @@ namespace PrivaLia.FAC
 
         public bool IsAlive()
 		{
-            StopCaptureEvents();
             if (scannerState.IsRunning || CardState == 1) //Capturando 
 				return true;
+            StopCaptureEvents();
 
             //ping al dispositivo
             int res = BSSDK.CheckSystemStatus(handle);
             if (res != 0) // an error has occurred communicating with device
             {
                 tracer.TraceInformation("FAC.Suprema.IsAlive returns error {0}", res);
+                StartCaptureEvents();
                 return false;
             }
 
@@ -655,7 +684,7 @@ namespace PrivaLia.FAC
 		{
 			int error = BSSDK.ClearLogCache(handle);
 
-			ptrCacheLogs = System.Runtime.InteropServices.Marshal.AllocHGlobal(32768 * System.Runtime.InteropServices.Marshal.SizeOf(typeof(BSSDK.BSLogRecord)));
+			if (ptrCacheLogs == IntPtr.Zero) ptrCacheLogs = System.Runtime.InteropServices.Marshal.AllocHGlobal(32768 * System.Runtime.InteropServices.Marshal.SizeOf(typeof(BSSDK.BSLogRecord)));
 		}
 
 		public LogItem[] ReadLogCache()

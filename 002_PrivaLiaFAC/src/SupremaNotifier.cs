@@ -16,7 +16,7 @@ namespace PrivaLia.FAC
 
 		~SupremaNotifier()
 		{
-			Stop();
+			notifier.Dispose();
 		}
 
 		void CheckNewEvents(object state)
@@ -28,7 +28,7 @@ namespace PrivaLia.FAC
             {
                 foreach (LogItem item in items)
                 {
-                    if (LogCreated != null) LogCreated(item);
+                    LogCreated?.Invoke(item);
                 }
             }
 		}

@@ -153,7 +153,7 @@ namespace PrivaLia.FAC
                         }
                         for (int k = 0; k < TEMPLATE_SIZE; k++)
                         {
-                            user_hdr.FingerChecksum[j / 2] += templatesAsBytes[k];
+                            user_hdr.FingerChecksum[j / 2] += templatesAsBytes[j * TEMPLATE_SIZE + k];
                         }
                     }
 
@@ -171,14 +171,12 @@ namespace PrivaLia.FAC
             {
                 if (user_hdr_memory != IntPtr.Zero) Marshal.FreeHGlobal(user_hdr_memory);
                 if (templates_memory != IntPtr.Zero) Marshal.FreeHGlobal(templates_memory);
+                StartCaptureEvents();
             }
-
-            StartCaptureEvents();
         }
 
         public override void CreateUser(User _user, Fingerprints[] _fingers)
         {
-            StopCaptureEvents();
             /* Setting the user header. */
             BEUserHdr user_hdr = new BEUserHdr();
             user_hdr.Version = 1;
@@ -216,6 +214,7 @@ namespace PrivaLia.FAC
             if (_user.Password != null)
                 Array.Copy(_user.Password.ToCharArray(), user_hdr.Password, _user.Password.Length > 15 ? 15 : _user.Password.Length);
 
+            StopCaptureEvents();
             IntPtr templates_memory = IntPtr.Zero; // pointer to templates memory.
             IntPtr user_hdr_memory = IntPtr.Zero;
             try
@@ -241,7 +240,7 @@ namespace PrivaLia.FAC
                     }
                     for (int k = 0; k < TEMPLATE_SIZE; k++)
                     {
-                        user_hdr.FingerChecksum[j / 2] += templatesAsBytes[k];
+                        user_hdr.FingerChecksum[j / 2] += templatesAsBytes[j * TEMPLATE_SIZE + k];
                     }
                 }
 
@@ -260,9 +259,8 @@ namespace PrivaLia.FAC
             {
                 if (templates_memory != IntPtr.Zero) Marshal.FreeHGlobal(templates_memory);
                 if (user_hdr_memory != IntPtr.Zero) Marshal.FreeHGlobal(user_hdr_memory);
+                StartCaptureEvents();
             }
-
-            StartCaptureEvents();
         }
 
         public override void Connect(string _ip, long _port)
@@ -328,8 +326,8 @@ namespace PrivaLia.FAC
             {
                 if (user_hdr_memory_p != IntPtr.Zero) Marshal.FreeHGlobal(user_hdr_memory_p);
                 if (templates_memory_p != IntPtr.Zero) Marshal.FreeHGlobal(templates_memory_p);
+                StartCaptureEvents();
             }
-            StartCaptureEvents();
             return fingerprints.ToArray();
         }
 
@@ -372,9 +370,9 @@ namespace PrivaLia.FAC
             finally
             {
                 if (user_memory != IntPtr.Zero) Marshal.FreeHGlobal(user_memory);
+                StartCaptureEvents();
             }
 
-            StartCaptureEvents();
             return user;
 
         }
@@ -384,14 +382,14 @@ namespace PrivaLia.FAC
             StopCaptureEvents();
             int numOfUser = 0;
             int numOfTemplate = 0;
-            /* Get the number of users and templates from the device. */
-            int ret = GetUserDBInfo(handle, ref numOfUser, ref numOfTemplate);
-            if (ret != 0) throw new IxriTecException(ErrorMessage.ERR_CANNOT_GET_USER_INFO, ret);
             IntPtr user_memory = IntPtr.Zero; // pointer to user header memory.
 
             User[] users = null;
             try
             {
+                /* Get the number of users and templates from the device. */
+                int ret = GetUserDBInfo(handle, ref numOfUser, ref numOfTemplate);
+                if (ret != 0) throw new IxriTecException(ErrorMessage.ERR_CANNOT_GET_USER_INFO, ret);
                 user_memory = Marshal.AllocHGlobal(numOfUser * Marshal.SizeOf(typeof(BEUserHdr)));
                 /* Get all users' information from the device. */
                 ret = GetAllUserInfoBEPlus(handle, user_memory, ref numOfUser);
@@ -421,9 +419,9 @@ namespace PrivaLia.FAC
             finally
             {
                 if (user_memory != IntPtr.Zero) Marshal.FreeHGlobal(user_memory);
+                StartCaptureEvents();
             }
 
-            StartCaptureEvents();
             return users;
         }
 
@@ -457,7 +455,7 @@ namespace PrivaLia.FAC
                 }
                 /* Overwrite the user's access group. */
                 BEUserHdr user_hdr = (BEUserHdr)Marshal.PtrToStructure(user_hdr_memory, typeof(BEUserHdr));
-                user_hdr.AccessGroupMask = (byte)_idSchedule;
+                user_hdr.AccessGroupMask = 0xFFFFFF00 | (byte)_idSchedule;
                 Marshal.StructureToPtr(user_hdr, user_hdr_memory, true);
                 /* Set the user's security info to the device. */
                 if (EnrollUserBEPlus(handle, user_hdr_memory, templates_memory) != 0)
@@ -470,9 +468,8 @@ namespace PrivaLia.FAC
                 /* Free the memory. */
                 if (user_hdr_memory != IntPtr.Zero) Marshal.FreeHGlobal(user_hdr_memory);
                 if (templates_memory != IntPtr.Zero) Marshal.FreeHGlobal(templates_memory);
+                StartCaptureEvents();
             }
-
-            StartCaptureEvents();
         }
 
 
@@ -570,8 +567,8 @@ namespace PrivaLia.FAC
             {
                 if (schedule_p != IntPtr.Zero) Marshal.FreeHGlobal(schedule_p);
                 if (memory_p != IntPtr.Zero) Marshal.FreeHGlobal(memory_p);
+                StartCaptureEvents();
             }
-            StartCaptureEvents();
         }
 
         public override void SetIP(string _ip)
@@ -604,9 +601,9 @@ namespace PrivaLia.FAC
             finally
             {
                 if (config_memory_p != IntPtr.Zero) Marshal.FreeHGlobal(config_memory_p);
+                CloseInternalUDP(handleUDP);
+                this.StartCaptureEvents();
             }
-
-            this.StartCaptureEvents();
         }
 
         public override string GetFirmwareVersion()
