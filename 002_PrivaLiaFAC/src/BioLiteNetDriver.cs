@@ -604,7 +604,7 @@ namespace PrivaLia.FAC
 
         public override void StartCaptureEvents()
         {
-            LogCreated -= Suprema_LogCreated;  // never twice
+            LogCreated -= Suprema_LogCreated;  // nunca dos veces
             LogCreated += Suprema_LogCreated;
         }
         public override void StopCaptureEvents()
