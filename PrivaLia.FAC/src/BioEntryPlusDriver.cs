@@ -406,15 +406,15 @@ namespace PrivaLia.FAC
                 user = new User();
 
                 //Se copia la estructura en memoria
-                BSSDK.BEUserHdr user2 = (BSSDK.BEUserHdr)Marshal.PtrToStructure(new IntPtr(pUser.ToInt64()), typeof(BSSDK.BEUserHdr));
+                BSSDK.BEUserHdr beUser = (BSSDK.BEUserHdr)Marshal.PtrToStructure(new IntPtr(pUser.ToInt64()), typeof(BSSDK.BEUserHdr));
 
-                user.ID = user2.UserID.ToString() ?? "";
+                user.ID = beUser.UserID.ToString() ?? "";
                 user.Name = "";
-                user.Password = new string(user2.Password);
+                user.Password = new string(beUser.Password);
                 if (user.Password.EndsWith("\0")) user.Password = user.Password.Remove(user.Password.IndexOf('\0'));
-                user.SecurityLevel = user2.AdminLevel == 0 ? User.SecurityLevels.Normal : User.SecurityLevels.Administrator;
-                user.Enabled = user2.Disabled == 0;
-                user.Card = user2.CardCustomID.ToString() + "|" + user2.CardID.ToString();
+                user.SecurityLevel = beUser.AdminLevel == 0 ? User.SecurityLevels.Normal : User.SecurityLevels.Administrator;
+                user.Enabled = beUser.Disabled == 0;
+                user.Card = beUser.CardCustomID.ToString() + "|" + beUser.CardID.ToString();
             }
             finally
             {
@@ -470,17 +470,17 @@ namespace PrivaLia.FAC
                 for (int i = 0; i < userCount; i++)
                 {
                     //Se lee el usuario de la posición obtenida
-                    BSSDK.BEUserHdr user2 = (BSSDK.BEUserHdr)Marshal.PtrToStructure(new IntPtr(pUser.ToInt64() + i * Marshal.SizeOf(typeof(BSSDK.BEUserHdr))), typeof(BSSDK.BEUserHdr));
+                    BSSDK.BEUserHdr beUser = (BSSDK.BEUserHdr)Marshal.PtrToStructure(new IntPtr(pUser.ToInt64() + i * Marshal.SizeOf(typeof(BSSDK.BEUserHdr))), typeof(BSSDK.BEUserHdr));
                     users[i] = new User();
 
                     //Se copia la estructura en memoria
-                    users[i].ID = user2.UserID.ToString() ?? "";
+                    users[i].ID = beUser.UserID.ToString() ?? "";
                     users[i].Name = "";
-                    users[i].Password = new string(user2.Password);
+                    users[i].Password = new string(beUser.Password);
                     if (users[i].Password.EndsWith("\0")) users[i].Password = users[i].Password.Remove(users[i].Password.IndexOf('\0'));
-                    users[i].SecurityLevel = user2.AdminLevel == 0 ? User.SecurityLevels.Normal : User.SecurityLevels.Administrator;
-                    users[i].Enabled = user2.Disabled == 0;
-                    users[i].Card = user2.CardCustomID.ToString() + "|" + user2.CardID.ToString();
+                    users[i].SecurityLevel = beUser.AdminLevel == 0 ? User.SecurityLevels.Normal : User.SecurityLevels.Administrator;
+                    users[i].Enabled = beUser.Disabled == 0;
+                    users[i].Card = beUser.CardCustomID.ToString() + "|" + beUser.CardID.ToString();
                 }
             }
             finally

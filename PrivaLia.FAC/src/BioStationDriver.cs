@@ -523,19 +523,19 @@ namespace PrivaLia.FAC
         private void Suprema_LogCreated(LogItem item)
         {
             string _user = null;
-            int _card = -1;
+            int _workCode = -1;
             if (item.IDUser == "0")
             {
                 _user = null;
-                _card = -1;
+                _workCode = -1;
             }
             else
             {
                 _user = item.IDUser;
-                _card = item.WorkCode;
+                _workCode = item.WorkCode;
             }
             this.SetLastUser(_user);
-            this.NotifySelectionEvents(this, _user, _card, item.Time, item.Access);
+            this.NotifySelectionEvents(this, _user, _workCode, item.Time, item.Access);
         }
         /// <summary>
         /// Sets the Ip of device.

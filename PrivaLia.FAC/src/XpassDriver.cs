@@ -576,7 +576,7 @@ namespace PrivaLia.FAC
             StopCaptureEvents();
 
             int handleUDP = -1;
-            int padding = 0;
+            int length = 0;
             OpenInternalUDP(ref handleUDP);
 
             IntPtr config_memory_p = IntPtr.Zero;
@@ -584,7 +584,7 @@ namespace PrivaLia.FAC
             {
                 config_memory_p = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(BEConfigData)));
                 int ret;
-                if ((ret = ReadConfigUDP(handleUDP, (uint)IPAddress.Parse(deviceIP).Address, deviceID, 80, ref padding, config_memory_p)) != 0)//whether can run this fuction normal, and read data into passin pointer
+                if ((ret = ReadConfigUDP(handleUDP, (uint)IPAddress.Parse(deviceIP).Address, deviceID, 80, ref length, config_memory_p)) != 0)//whether can run this fuction normal, and read data into passin pointer
                 {
                     throw new IxriTecException(ErrorMessage.ERR_CANNOT_OPERATE, ret);
                 }
@@ -592,7 +592,7 @@ namespace PrivaLia.FAC
                 config.IpAddr = (uint)IPAddress.Parse(_ip).Address;
                 Marshal.StructureToPtr(config, config_memory_p, true);
 
-                if ((ret = WriteConfigUDP(handleUDP, (uint)IPAddress.Parse(deviceIP).Address, deviceID, 80, padding, config_memory_p)) != 0)//whether can run this fuction normal, and write data into machine
+                if ((ret = WriteConfigUDP(handleUDP, (uint)IPAddress.Parse(deviceIP).Address, deviceID, 80, length, config_memory_p)) != 0)//whether can run this fuction normal, and write data into machine
                 {
                     throw new IxriTecException(ErrorMessage.ERR_CANNOT_OPERATE, ret);
                 }
