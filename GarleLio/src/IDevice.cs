@@ -156,7 +156,7 @@ namespace GarleLio
                 return null;
             }
 
-            bool isNetDevice = typeof(INetDevice).IsAssignableFrom(type); ;
+            bool isNetDevice = typeof(INetDevice).IsAssignableFrom(type);
 
             if (isNetDevice && ip == null)
             {

@@ -167,7 +167,7 @@ namespace PrivaLia.FAC
             finally
             {
                 if (pUser != IntPtr.Zero) Marshal.FreeHGlobal(pUser);
-                if (pTemplates != (IntPtr)0) Marshal.FreeHGlobal(pTemplates);
+                if (pTemplates != IntPtr.Zero) Marshal.FreeHGlobal(pTemplates);
 
                 //Se reinician los eventos
                 StartCaptureEvents();
@@ -406,7 +406,7 @@ namespace PrivaLia.FAC
                 user = new User();
 
                 //Se copia la estructura en memoria
-                BSSDK.BEUserHdr beUser = (BSSDK.BEUserHdr)Marshal.PtrToStructure(new IntPtr(pUser.ToInt64()), typeof(BSSDK.BEUserHdr));
+                BSSDK.BEUserHdr beUser = (BSSDK.BEUserHdr)Marshal.PtrToStructure(pUser, typeof(BSSDK.BEUserHdr));
 
                 user.ID = beUser.UserID.ToString() ?? "";
                 user.Name = "";

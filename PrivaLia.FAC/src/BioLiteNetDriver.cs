@@ -94,7 +94,7 @@ namespace PrivaLia.FAC
                     throw new IxriTecException(ErrorMessage.ERR_CANNOT_GET_USER_INFO, ret);
 
                 User oUser = new User();
-                BSSDK.BEUserHdr beUser = (BSSDK.BEUserHdr)Marshal.PtrToStructure(new IntPtr(ptrUser.ToInt64()), typeof(BSSDK.BEUserHdr));
+                BSSDK.BEUserHdr beUser = (BSSDK.BEUserHdr)Marshal.PtrToStructure(ptrUser, typeof(BSSDK.BEUserHdr));
                 oUser.ID = beUser.UserID.ToString() ?? "";
                 oUser.Name = "";
                 oUser.Password = new string(beUser.Password); if (oUser.Password.EndsWith("\0")) oUser.Password = oUser.Password.Remove(oUser.Password.IndexOf('\0'));
@@ -633,7 +633,7 @@ namespace PrivaLia.FAC
         {
             StopCaptureEvents();
 
-            String version = Encoding.ASCII.GetString(sysInfo.SysInfoData.FirmwareVer).Split('\0').GetValue(0).ToString();
+            String version = Encoding.ASCII.GetString(sysInfo.SysInfoData.FirmwareVer).Split('\0')[0];
 
             StartCaptureEvents();
             return version;

@@ -37,7 +37,7 @@ namespace PrivaLia.FAC
         {
             this.StopCaptureEvents();
 
-            BSSDK.Disable(this.handle, 20);
+            BSSDK.Disable(this.handle, OPERATION_TIMEOUT);
 
             this.StartCaptureEvents();
         }
@@ -84,18 +84,16 @@ namespace PrivaLia.FAC
 
                 user = (BSSDK.BSUserHdrEx)Marshal.PtrToStructure(pUser, typeof(BSSDK.BSUserHdrEx));
 
-                BSSDK.BSUserHdrEx newuser = (BSSDK.BSUserHdrEx)Marshal.PtrToStructure(new IntPtr(pUser.ToInt64()), typeof(BSSDK.BSUserHdrEx));
-                
                 userReturn = new User();
                 userReturn.ID = _idUser;
-                userReturn.Name = new string(newuser.Name);
+                userReturn.Name = new string(user.Name);
                 if (userReturn.Name.EndsWith("\0"))
                     userReturn.Name = userReturn.Name.Remove(userReturn.Name.IndexOf('\0'));
-                userReturn.Password = new string(newuser.Password);
+                userReturn.Password = new string(user.Password);
                 if (userReturn.Password.EndsWith("\0"))
                     userReturn.Password = userReturn.Password.Remove(userReturn.Password.IndexOf('\0'));
-                userReturn.SecurityLevel = (newuser.AdminLevel == 0xF1) ? User.SecurityLevels.Normal : User.SecurityLevels.Administrator;
-                userReturn.Enabled = !Convert.ToBoolean(newuser.Disabled);
+                userReturn.SecurityLevel = (user.AdminLevel == 0xF1) ? User.SecurityLevels.Normal : User.SecurityLevels.Administrator;
+                userReturn.Enabled = !Convert.ToBoolean(user.Disabled);
             }
             catch (Exception exc)
             {
@@ -121,9 +119,9 @@ namespace PrivaLia.FAC
 
             int numUsers = 0;
             int nextId = 0;
-            BSSDK.Disable(this.handle, 20);
+            BSSDK.Disable(this.handle, OPERATION_TIMEOUT);
 
-            IntPtr pUsers; pUsers = IntPtr.Zero;
+            IntPtr pUsers = IntPtr.Zero;
             User[] users = null;
             try
             {
@@ -194,7 +192,7 @@ namespace PrivaLia.FAC
                 {
                     Fingerprints trf = new Fingerprints();
                     trf.Count = 2;
-                    trf.Finger = (int)i;
+                    trf.Finger = i;
                     trf.Templates = new string[2];
                     byte[] temp1 = new byte[TEMPLATE_SIZE];
                     byte[] temp2 = new byte[TEMPLATE_SIZE];
@@ -462,7 +460,7 @@ namespace PrivaLia.FAC
             accessGroup.ScheduleID = new int[32];
             accessGroup.ScheduleID[0] = _schedule.ID;
             accessGroup.ReaderID = new uint[32];
-            accessGroup.ReaderID[0] = (uint)this.id;
+            accessGroup.ReaderID[0] = this.id;
             accessGroup.Reserved = new int[4];
 
             Debug.WriteLine(Marshal.SizeOf<BSSDK.BSAccessGroupEx>(accessGroup));

@@ -244,13 +244,11 @@ namespace PrivaLia.FAC
 		public abstract string GetFirmwareVersion();
 
 		public int GetUsersCapacity(){
-			int res=-1;
-			return res;
+			return -1;
 		}
 
 		public int GetTemplatesCapacity(){
-			int res=-1;
-			return res;
+			return -1;
 		}
 		public int GetUsersCount()
 		{
@@ -378,7 +376,7 @@ namespace PrivaLia.FAC
 			set
 			{
 				StopCaptureEvents();
-				Int32 seconds = (Int32) ((value.Ticks - new DateTime(1970, 1, 1).Ticks) / 10000000);
+				Int32 seconds = (Int32) ((value.Ticks - new DateTime(1970, 1, 1).Ticks) / TimeSpan.TicksPerSecond);
 
 				if (BSSDK.SetTime(handle, seconds) != 0) 
 				{

@@ -110,7 +110,7 @@ namespace PrivaLia.FAC
                     user_hdr.NumOfFinger = (ushort)_fingers[i].Length;
                     user_hdr.FingerChecksum = new ushort[2];
                     user_hdr.IsDuress = new byte[2];
-                    user_hdr.Disabled = _user[i].Enabled ? (byte)(0) : (byte)(1); // Active
+                    user_hdr.Disabled = _user[i].Enabled ? 0 : 1; // Active
                     user_hdr.OpMode = 1020;
                     user_hdr.Password = new char[16];
                     user_hdr.Reserved2 = new int[15];
@@ -149,7 +149,7 @@ namespace PrivaLia.FAC
                     {
                         if (j % 2 == 0)
                         {
-                            user_hdr.FingerChecksum[j / 2] = (byte)(0);
+                            user_hdr.FingerChecksum[j / 2] = 0;
                         }
                         for (int k = 0; k < TEMPLATE_SIZE; k++)
                         {
@@ -189,7 +189,7 @@ namespace PrivaLia.FAC
             user_hdr.NumOfFinger = (ushort)_fingers.Length;
             user_hdr.FingerChecksum = new ushort[2];
             user_hdr.IsDuress = new byte[2];
-            user_hdr.Disabled = _user.Enabled ? (byte)(0) : (byte)(1); // Active
+            user_hdr.Disabled = _user.Enabled ? 0 : 1; // Active
             user_hdr.OpMode = 1020;
             user_hdr.Password = new char[16];
             user_hdr.Reserved2 = new int[15];
@@ -236,7 +236,7 @@ namespace PrivaLia.FAC
                 {
                     if (j % 2 == 0)
                     {
-                        user_hdr.FingerChecksum[j / 2] = (byte)(0);
+                        user_hdr.FingerChecksum[j / 2] = 0;
                     }
                     for (int k = 0; k < TEMPLATE_SIZE; k++)
                     {
@@ -358,7 +358,7 @@ namespace PrivaLia.FAC
                     throw new IxriTecException(ErrorMessage.ERR_CANNOT_GET_USER_INFO, ret);
                 }
                 user = new User();
-                BEUserHdr user_hdr = (BEUserHdr)Marshal.PtrToStructure(new IntPtr(user_memory.ToInt64()), typeof(BEUserHdr));
+                BEUserHdr user_hdr = (BEUserHdr)Marshal.PtrToStructure(user_memory, typeof(BEUserHdr));
                 user.ID = user_hdr.UserID.ToString() ?? "";
                 user.Name = "";
                 user.Password = new String(user_hdr.Password);
@@ -495,7 +495,7 @@ namespace PrivaLia.FAC
         {
             StopCaptureEvents();
             int ret = DeleteTimeScheduleEx(handle, _schedule.ID);
-            if (ret != 0) tracer.TraceInformation("{0}, error={1}", new object[] { ErrorMessage.ERR_CANNOT_DELETE_SCHEDULE, ret });
+            if (ret != 0) tracer.TraceInformation("{0}, error={1}", ErrorMessage.ERR_CANNOT_DELETE_SCHEDULE, ret);
 
             BSSDK.BSTimeScheduleEx schedule = new BSTimeScheduleEx();
             schedule.ScheduleID = _schedule.ID;
