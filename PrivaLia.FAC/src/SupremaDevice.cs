@@ -1,6 +1,0 @@
-using GarleLio;
-
-
-namespace PrivaLia.FAC
-{
-}

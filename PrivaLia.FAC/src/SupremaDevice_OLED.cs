@@ -1,7 +1,0 @@
-using GarleLio;
-
-
-
-namespace PrivaLia.FAC
-{
-}
